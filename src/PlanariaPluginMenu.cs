@@ -237,7 +237,7 @@ namespace GrasshopperAI
         /// Places a new UnifiedPlanariaComponent at the centre of the visible canvas. It does
         /// nothing when no canvas is active.
         /// </summary>
-        private static void OpenPlanariaChat()
+        internal static void OpenPlanariaChat()
         {
             GH_Canvas canvas = Instances.ActiveCanvas;
             if (canvas == null)

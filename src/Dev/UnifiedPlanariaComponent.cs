@@ -589,7 +589,7 @@ namespace GrasshopperAI.Dev
                                                     fixOutputParams,
                                                     fixAccessMap,
                                                     maxAttempts: 3,
-                                                    onStatus: (status) =>
+                                                    updateStatusCallback: (status) =>
                                                     {
                                                         // Each status report from the fix loop triggers a
                                                         // re-solve on the UI thread so the canvas shows the

@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Grasshopper;
+using Grasshopper.Kernel;
+using GrasshopperAI.Dev;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GrasshopperAI.Tests
+{
+    /// <summary>
+    /// Does Grasshopper's part for the tests: the plug-in loaded into the stand-in component server,
+    /// a document, and the session file kept in a folder of the test run's own.
+    /// </summary>
+    public static class Host
+    {
+        static Host()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "gai-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+            Environment.SetEnvironmentVariable("GRASSHOPPERAI_API_URL", "http://127.0.0.1:9");
+            Instances.ComponentServer = new GH_ComponentServer();
+            Instances.ComponentServer.LoadAssembly(typeof(UnifiedPlanariaComponent).Assembly);
+        }
+
+        public static GH_ComponentServer Server => Instances.ComponentServer;
+
+        /// <summary>A chat component emitted by the component server and placed in a new document.</summary>
+        public static UnifiedPlanariaComponent NewChat(GH_Document document = null)
+        {
+            var chat = (UnifiedPlanariaComponent)Server.EmitObject(new UnifiedPlanariaComponent().ComponentGuid);
+            (document ?? new GH_Document()).AddObject(chat, true);
+            return chat;
+        }
+
+        public static void WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in time");
+                Thread.Sleep(20);
+            }
+        }
+
+        public static string Values(IGH_Param param) => string.Join(",", param.VolatileData.Select(g => g.ToString()));
+    }
+}
