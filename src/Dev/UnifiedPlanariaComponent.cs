@@ -1053,9 +1053,10 @@ namespace GrasshopperAI.Dev
 
             if (side == GH_ParameterSide.Input)
             {
-                // Names are numbered by count, so removing a middle parameter and adding one can
-                // repeat an existing name; e.g. with I1 and I3 present, the new one is I3.
+                // Numbering starts at count + 1 and skips numbers in use; e.g. with I1 and I3
+                // present, the new one is I4.
                 int paramIndex = Params.Input.Count + 1;
+                while (Params.Input.Any(p => p.Name == $"Input{paramIndex}" || p.NickName == $"I{paramIndex}")) paramIndex++;
                 param.Name = $"Input{paramIndex}";
                 param.NickName = $"I{paramIndex}";
                 param.Optional = true;
@@ -1063,6 +1064,7 @@ namespace GrasshopperAI.Dev
             else
             {
                 int paramIndex = Params.Output.Count + 1;
+                while (Params.Output.Any(p => p.Name == $"Output{paramIndex}" || p.NickName == $"O{paramIndex}")) paramIndex++;
                 param.Name = $"Output{paramIndex}";
                 param.NickName = $"O{paramIndex}";
             }

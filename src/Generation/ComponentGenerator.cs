@@ -1335,13 +1335,12 @@ namespace GrasshopperAI.Generation
                     // The name list is rebuilt because removals and replacements above changed the
                     // inputs; the stale list from before would make already present names look
                     // missing.
-                    currentInputs = component.Params.Input.Select(p => p.Name).ToList();
+                    currentInputs = component.Params.Input.SelectMany(p => new[] { p.Name, p.NickName }).ToList();
 
                     foreach (var name in newInputNames)
                     {
-                        // Matching here is by Name only and is case-sensitive, unlike the removal
-                        // step which also accepts NickName; a name that survived only through its
-                        // NickName is therefore added again as a new parameter.
+                        // Matching here accepts Name or NickName, case-sensitive, like the removal
+                        // step, so a parameter kept through its NickName is not added again.
                         if (!currentInputs.Contains(name))
                         {
                             string declaredType = fixedResult.ParameterTypes?.ContainsKey(name) == true
@@ -1471,8 +1470,8 @@ namespace GrasshopperAI.Generation
                     }
                     
                     // Collected after removals and replacements so only names still missing are
-                    // added; the same Name-only, case-sensitive match applies as for inputs.
-                    var currentOutputs = component.Params.Output.Select(p => p.Name).ToList();
+                    // added; the same Name-or-NickName, case-sensitive match applies as for inputs.
+                    var currentOutputs = component.Params.Output.SelectMany(p => new[] { p.Name, p.NickName }).ToList();
 
                     foreach (var name in newOutputNames)
                     {
