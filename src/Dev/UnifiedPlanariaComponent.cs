@@ -596,6 +596,11 @@ namespace GrasshopperAI.Dev
                                                         // latest attempt.
                                                         Rhino.RhinoApp.InvokeOnUiThread(new Action(() => ExpireSolution(true)));
                                                     },
+                                                    componentId: genResult.ComponentId,
+                                                    componentLabel: genResult.Label,
+                                                    componentInputs: fixInputParams,
+                                                    componentOutputs: fixOutputParams,
+                                                    parentComponentId: genResult.ParentComponentId,
                                                     options: fixOptions);
 
                                                 Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>

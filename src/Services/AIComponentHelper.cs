@@ -292,7 +292,7 @@ namespace GrasshopperAI.Services
                     resultMessages.AppendLine();
 
                     // If the new code cannot be applied, the loop stops rather than retrying. The
-                    // final summary then still claims all maxAttempts were used.
+                    // final summary then counts the attempts that ran.
                     if (!ComponentGenerator.UpdateComponentCode(component, fixedCode))
                     {
                         resultMessages.AppendLine("✗ Code update failed");
@@ -371,10 +371,10 @@ namespace GrasshopperAI.Services
             }
 
             startTime.Stop();
+            // A break leaves attempt at the try that ran last; a finished loop leaves it one past.
+            int attemptsRun = Math.Max(0, Math.Min(attempt, maxAttempts));
             resultMessages.AppendLine($"=== Fix Result ===");
-            // This uses maxAttempts even when the loop ended early on a break, so the count can
-            // overstate how many attempts actually ran.
-            resultMessages.AppendLine($"✗ Still has errors after {maxAttempts} auto-fix attempts ({startTime.ElapsedMilliseconds}ms)");
+            resultMessages.AppendLine($"✗ Still has errors after {attemptsRun} auto-fix attempts ({startTime.ElapsedMilliseconds}ms)");
             resultMessages.AppendLine();
             resultMessages.AppendLine("Final errors:");
             resultMessages.AppendLine(errorCheck.ErrorMessage);
@@ -385,10 +385,10 @@ namespace GrasshopperAI.Services
                 componentDescription,
                 currentCode,
                 errorCheck.ErrorMessage,
-                maxAttempts
+                attemptsRun
             );
             
-            updateStatusCallback?.Invoke($"⚠️ {maxAttempts} tries");
+            updateStatusCallback?.Invoke($"⚠️ {attemptsRun} tries");
             
             return resultMessages.ToString();
         }

@@ -411,6 +411,12 @@ namespace GrasshopperAI.Services
                                         // This can stay null if the data fails to parse. The
                                         // complete event is still sent without a result.
                                         evt.GenerationResult = ParseGenerationData(dataToken);
+                                        if (evt.GenerationResult != null)
+                                        {
+                                            // As in ParseResponse, the ids stand outside data.
+                                            evt.GenerationResult.ComponentId = json["componentId"]?.ToString();
+                                            evt.GenerationResult.ParentComponentId = json["parentComponentId"]?.ToString();
+                                        }
                                     }
                                     break;
                                 case "error":
@@ -490,10 +496,9 @@ namespace GrasshopperAI.Services
                             var defaultToken = input["defaultValue"];
                             if (defaultToken != null && defaultToken.Type != JTokenType.Null)
                             {
-                                var convertedValue = ConvertJTokenToValue(defaultToken);
-                                // This uses ConvertJTokenToValue, so a point here becomes a
-                                // string. ParseResponse gives a double array for the same data.
-                                result.ParameterDefaultValues[name] = convertedValue;
+                                // The same value forms as ParseResponse, so a point is a
+                                // double array.
+                                result.ParameterDefaultValues[name] = ConvertDefaultValue(defaultToken, type);
                             }
                         }
                     }

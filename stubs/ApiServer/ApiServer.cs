@@ -42,6 +42,7 @@ namespace ApiServer
         public string PluginCode { get; }
         public string BaseUrl => $"http://127.0.0.1:{Port}";
         public int TokenLifetimeSeconds { get; set; } = 3600;
+        public string LastSessionId { get; private set; }
 
         /// <summary>Every request body received, by path, in order.</summary>
         public List<KeyValuePair<string, JObject>> Recorded { get; } = new List<KeyValuePair<string, JObject>>();
@@ -153,6 +154,7 @@ namespace ApiServer
                 case "/api/auth/session":
                     var sessionId = NewToken(8);
                     lock (_lock) _sessions[sessionId] = false;
+                    LastSessionId = sessionId;
                     Json(context, 200, new { sessionId, url = $"{BaseUrl}/auth/complete/{sessionId}" });
                     return;
                 case "/api/auth/refresh":

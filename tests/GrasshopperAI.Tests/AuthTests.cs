@@ -1,0 +1,119 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using GrasshopperAI.Auth;
+using GrasshopperAI.Components;
+using GrasshopperAI.UI;
+using Xunit;
+
+namespace GrasshopperAI.Tests
+{
+    public class AuthTests : IDisposable
+    {
+        private readonly Service _service = new Service();
+
+        public void Dispose() => _service.Dispose();
+
+        /// <summary>Shows the dialog on its own thread, as the dashboard does, and returns when it is up.</summary>
+        private static Thread Show(Form form)
+        {
+            var thread = new Thread(() => form.ShowDialog());
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            Host.WaitFor(() => form.IsHandleCreated && form.Visible);
+            return thread;
+        }
+
+        private static void Submit(Form form, string code)
+        {
+            form.Invoke(new Action(() =>
+            {
+                form.Controls.OfType<TextBox>().Single().Text = code;
+                form.Controls.OfType<Button>().Single(b => b.Text == "Login").PerformClick();
+            }));
+        }
+
+        private static string Status(Form form) => (string)form.Invoke(new Func<string>(() =>
+            ((Label)form.GetType().GetField("_statusLabel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).Text));
+
+        [Fact]
+        public void PluginCodeDialogSignsInAndTheSessionSurvivesARestart()
+        {
+            int changes = 0;
+            EventHandler counter = (s, e) => Interlocked.Increment(ref changes);
+            AuthService.AuthStateChanged += counter;
+            try
+            {
+                using (var form = new PluginCodeForm())
+                {
+                    var thread = Show(form);
+                    Submit(form, "Paste your 64-character code here...");
+                    Assert.Equal("Please enter a plugin code", Status(form));
+                    Submit(form, "");
+                    Assert.Equal("Please enter a plugin code", Status(form));
+                    Submit(form, new string('0', 64));
+                    Host.WaitFor(() => Status(form) == "Invalid or expired plugin code");
+                    Submit(form, _service.Server.PluginCode);
+                    Assert.True(thread.Join(10000));
+                    Assert.True(form.LoginSuccess);
+                    Assert.Equal(DialogResult.OK, form.DialogResult);
+                }
+                Assert.True(AuthService.Instance.IsLoggedIn);
+                Assert.Equal("designer@plugin.example", AuthService.Instance.UserEmail);
+                Assert.Equal(1, changes);
+
+                var restarted = new AuthService();
+                Assert.Equal(AuthService.Instance.AccessToken, restarted.AccessToken);
+
+                AuthService.Instance.Logout();
+                Assert.False(new AuthService().IsLoggedIn);
+                Assert.Equal(2, changes);
+            }
+            finally
+            {
+                AuthService.AuthStateChanged -= counter;
+            }
+        }
+
+        [Fact]
+        public void DashboardBrowserSignInPollsUntilTheBrowserCompletesIt()
+        {
+            var dashboard = new DashboardComponent();
+            var login = dashboard.StartLoginAsync();
+            Host.WaitFor(() => dashboard.IsLoggingIn && _service.Server.LastSessionId != null);
+            Thread.Sleep(1500);
+            Assert.False(login.IsCompleted);
+            Assert.True(_service.Server.CompleteSession(_service.Server.LastSessionId));
+
+            Assert.True(login.Result);
+            Assert.False(dashboard.IsLoggingIn);
+            Assert.True(dashboard.IsLoggedIn);
+            Assert.Equal("free", dashboard.UserData.Plan);
+        }
+
+        [Fact]
+        public void BrowserSignInThatNeverCompletesFails()
+        {
+            Assert.False(AuthService.Instance.LoginWithBrowserAsync(TimeSpan.FromSeconds(2)).Result);
+            Assert.Equal("Login timed out. The browser sign-in was not completed.", AuthService.Instance.GetLastAuthError());
+            Assert.False(AuthService.Instance.IsLoggedIn);
+        }
+
+        [Fact]
+        public void ExpiredTokensAreRefreshedAndARefusedRefreshSignsOut()
+        {
+            _service.Server.TokenLifetimeSeconds = 30;
+            _service.SignIn();
+            var first = AuthService.Instance.AccessToken;
+            Assert.True(AuthService.Instance.EnsureValidTokenAsync().Result);
+            Assert.NotEqual(first, AuthService.Instance.AccessToken);
+
+            _service.Server.RevokeAllTokens();
+            Assert.False(AuthService.Instance.RefreshTokenAsync().Result);
+            Assert.False(AuthService.Instance.IsLoggedIn);
+            Assert.Equal("Invalid refresh token", AuthService.Instance.GetLastAuthError());
+        }
+    }
+}
