@@ -35,6 +35,7 @@ namespace GrasshopperAI.Auth
         private static string AuthFilePath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GrasshopperAI", "auth.json");
 
+        private readonly System.Threading.SemaphoreSlim _refreshLock = new System.Threading.SemaphoreSlim(1, 1);
         private AuthData _auth;
         private string _lastError;
 
@@ -81,8 +82,11 @@ namespace GrasshopperAI.Auth
             var refreshToken = _auth?.RefreshToken;
             if (string.IsNullOrEmpty(refreshToken)) return false;
 
+            // One refresh at a time: a caller that waited finds the token already renewed.
+            await _refreshLock.WaitAsync().ConfigureAwait(false);
             try
             {
+                if (_auth?.RefreshToken != refreshToken) return IsLoggedIn;
                 var response = await PostJsonAsync("/api/auth/refresh", new { refreshToken }).ConfigureAwait(false);
                 var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
@@ -99,6 +103,10 @@ namespace GrasshopperAI.Auth
             {
                 _lastError = "Network error: " + ex.Message;
                 return false;
+            }
+            finally
+            {
+                _refreshLock.Release();
             }
         }
 

@@ -44,6 +44,9 @@ namespace ApiServer
         public int TokenLifetimeSeconds { get; set; } = 3600;
         public string LastSessionId { get; private set; }
 
+        /// <summary>When set, the chat and fix routes answer this status, as a failing service would.</summary>
+        public int? ForcedStatus { get; set; }
+
         /// <summary>Every request body received, by path, in order.</summary>
         public List<KeyValuePair<string, JObject>> Recorded { get; } = new List<KeyValuePair<string, JObject>>();
 
@@ -194,6 +197,10 @@ namespace ApiServer
                 case "/api/usage":
                     Json(context, 200, UsageSummary());
                     return;
+                case "/api/grasshopper/chat" when ForcedStatus.HasValue:
+                case "/api/grasshopper/fix" when ForcedStatus.HasValue:
+                    Json(context, ForcedStatus.Value, new { error = "Service unavailable", code = "SERVER_ERROR" });
+                    return;
                 case "/api/grasshopper/chat":
                     if (!UseCredit(context)) return;
                     Chat(context, body);
@@ -279,9 +286,9 @@ namespace ApiServer
         {
             bool stream = body["thinking"] != null;
             bool hasCode = body["hasCode"]?.Value<bool>() == true;
-            var last = (body["messages"] as JArray)?.LastOrDefault(m => m["role"]?.ToString() == "user")
-                       ?? (body["messages"] as JArray)?.LastOrDefault();
-            var message = last?["content"]?.ToString() ?? "";
+            // The plug-in sends message fields as Role, Content, ImageBase64 and ImageMimeType.
+            var last = (body["messages"] as JArray)?.OfType<JObject>().LastOrDefault(m => Field(m, "role") == "user");
+            var message = Field(last, "content") ?? "";
             var code = ExtractCode(message);
 
             if (code != null)
@@ -308,9 +315,9 @@ namespace ApiServer
             var reply = action == "clarify"
                 ? $"Could you tell me more about \"{message.Trim()}\"? Say what the component takes in and what it should give out."
                 : $"You asked: \"{message.Trim()}\". To build it as a component, paste its C# in a fenced code block with a RunScript method.";
-            var image = last?["imageBase64"]?.ToString();
+            var image = Field(last, "imageBase64");
             if (!string.IsNullOrEmpty(image))
-                reply += $" I received your image ({last["imageMimeType"]}, {image.Length * 3 / 4} bytes).";
+                reply += $" I received your image ({Field(last, "imageMimeType")}, {image.Length * 3 / 4} bytes).";
 
             if (!stream)
             {
@@ -335,6 +342,9 @@ namespace ApiServer
             var fixedCode = string.Join("\n", lines.Where((line, i) => !bad.Contains(i + 1)));
             Json(context, 200, new { success = true, data = Describe(fixedCode, "") });
         }
+
+        private static string Field(JObject message, string name) =>
+            message?.GetValue(name, StringComparison.OrdinalIgnoreCase)?.Type == JTokenType.Null ? null : message?.GetValue(name, StringComparison.OrdinalIgnoreCase)?.ToString();
 
         private static string ExtractCode(string message)
         {

@@ -15,17 +15,6 @@ namespace GrasshopperAI.Tests
 
         public void Dispose() => _service.Dispose();
 
-        /// <summary>Shows the dialog on its own thread, as the dashboard does, and returns when it is up.</summary>
-        private static Thread Show(Form form)
-        {
-            var thread = new Thread(() => form.ShowDialog());
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            Host.WaitFor(() => form.IsHandleCreated && form.Visible);
-            return thread;
-        }
-
         private static void Submit(Form form, string code)
         {
             form.Invoke(new Action(() =>
@@ -34,9 +23,6 @@ namespace GrasshopperAI.Tests
                 form.Controls.OfType<Button>().Single(b => b.Text == "Login").PerformClick();
             }));
         }
-
-        private static string Status(Form form) => (string)form.Invoke(new Func<string>(() =>
-            ((Label)form.GetType().GetField("_statusLabel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).Text));
 
         [Fact]
         public void PluginCodeDialogSignsInAndTheSessionSurvivesARestart()
@@ -48,13 +34,13 @@ namespace GrasshopperAI.Tests
             {
                 using (var form = new PluginCodeForm())
                 {
-                    var thread = Show(form);
+                    var thread = Service.ShowDialog(form);
                     Submit(form, "Paste your 64-character code here...");
-                    Assert.Equal("Please enter a plugin code", Status(form));
+                    Assert.Equal("Please enter a plugin code", Service.StatusOf(form));
                     Submit(form, "");
-                    Assert.Equal("Please enter a plugin code", Status(form));
+                    Assert.Equal("Please enter a plugin code", Service.StatusOf(form));
                     Submit(form, new string('0', 64));
-                    Host.WaitFor(() => Status(form) == "Invalid or expired plugin code");
+                    Host.WaitFor(() => Service.StatusOf(form) == "Invalid or expired plugin code");
                     Submit(form, _service.Server.PluginCode);
                     Assert.True(thread.Join(10000));
                     Assert.True(form.LoginSuccess);

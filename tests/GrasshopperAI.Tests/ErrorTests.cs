@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using System.Windows.Forms;
 using Grasshopper.Kernel;
 using GrasshopperAI.Services;
 using Xunit;
@@ -90,9 +89,7 @@ namespace GrasshopperAI.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
 
-            Form box = null;
-            Host.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Credits Used Up")) != null);
-            box.Invoke(new Action(() => box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "No").PerformClick()));
+            Service.Answer("Credits Used Up", "No");
             Assert.True(thread.Join(10000));
 
             Assert.StartsWith("Your credits for this month are used up.", handled.text);

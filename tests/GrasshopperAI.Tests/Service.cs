@@ -48,6 +48,21 @@ namespace GrasshopperAI.Tests
             return statuses;
         }
 
+        /// <summary>Shows a dialog on its own thread, as the dashboard does, and returns once it is up.</summary>
+        public static Thread ShowDialog(Form form)
+        {
+            var thread = new Thread(() => form.ShowDialog());
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            Host.WaitFor(() => form.IsHandleCreated && form.Visible);
+            return thread;
+        }
+
+        /// <summary>The dialog's status line.</summary>
+        public static string StatusOf(Form form) => (string)form.Invoke(new Func<string>(() =>
+            ((Label)form.GetType().GetField("_statusLabel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).Text));
+
         /// <summary>Waits for a message box or dialog with this title and clicks one of its buttons.</summary>
         public static void Answer(string title, string button)
         {
