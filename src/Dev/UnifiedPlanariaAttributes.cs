@@ -833,8 +833,7 @@ namespace GrasshopperAI.Dev
                         float totalHeight = roleLabelHeight + bubbleHeight;
                         
                         // Messages far enough above the viewport are skipped but still advance
-                        // currentY and msgIndex. This keeps indices aligned with the history for
-                        // selection highlighting.
+                        // currentY and msgIndex; they get no entry in _messageBounds.
                         if (currentY + totalHeight < _chatHistoryBounds.Top - ChatToggleHeight)
                         {
                             currentY += totalHeight + BubblePadding;
@@ -894,8 +893,9 @@ namespace GrasshopperAI.Dev
                             {
                                 graphics.DrawString(msg.Content, font, textBrush, textBounds);
                                 
-                                // Draw text selection highlight if this message is being selected (user only)
-                                if (_selectionMessageIndex == msgIndex && (_isSelectingText || !string.IsNullOrEmpty(_selectedText)))
+                                // Draw text selection highlight if this message is being selected (user only);
+                                // the selection index counts visible messages, and this one is added next.
+                                if (_selectionMessageIndex == _messageBounds.Count && (_isSelectingText || !string.IsNullOrEmpty(_selectedText)))
                                 {
                                     DrawTextSelectionHighlight(graphics, font, msg.Content, textBounds, selectionBrush);
                                 }
@@ -953,8 +953,9 @@ namespace GrasshopperAI.Dev
                         // Save bounds for selection handling
                         _messageBounds.Add((textBounds, msg.Content));
                         
-                        // Draw text selection highlight if this message is being selected
-                        if (_selectionMessageIndex == msgIndex && (_isSelectingText || !string.IsNullOrEmpty(_selectedText)))
+                        // Draw text selection highlight if this message is being selected; the
+                        // selection index counts visible messages, as _messageBounds does.
+                        if (_selectionMessageIndex == _messageBounds.Count - 1 && (_isSelectingText || !string.IsNullOrEmpty(_selectedText)))
                         {
                             DrawTextSelectionHighlight(graphics, font, msg.Content, textBounds, selectionBrush);
                         }
@@ -1269,9 +1270,8 @@ namespace GrasshopperAI.Dev
                 // 如果點擊在對話歷史區域但不在任何訊息上，也顯示全部複製選項
                 if (_chatHistoryBounds.Contains(e.CanvasLocation) && _messageBounds.Count > 0)
                 {
-                    // The "copy all" option joins only the visible messages recorded in
-                    // _messageBounds, not the full history.
-                    string allContent = string.Join("\n\n", _messageBounds.Select(m => m.content));
+                    // The "copy all" option joins the whole chat history, visible or not.
+                    string allContent = string.Join("\n\n", OwnerComponent.ChatHistory.Select(m => m.Content));
                     ShowCopyContextMenu(sender, e.ControlLocation, allContent, isAllMessages: true);
                     return GH_ObjectResponse.Handled;
                 }

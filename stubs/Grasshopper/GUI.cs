@@ -118,13 +118,38 @@ namespace Grasshopper.GUI
             ClientSize = new Size(1200, 800);
             Canvas = new GH_Canvas { Dock = DockStyle.Fill };
             var menu = new MenuStrip();
-            menu.Items.Add(new ToolStripMenuItem("File"));
+            var file = new ToolStripMenuItem("File");
+            file.DropDownItems.Add("Open...", null, (s, e) => OpenDocument());
+            file.DropDownItems.Add("Save...", null, (s, e) => SaveDocument());
+            menu.Items.Add(file);
             Controls.Add(Canvas);
             Controls.Add(menu);
             MainMenuStrip = menu;
         }
 
         public GH_Canvas Canvas { get; }
+
+        private void SaveDocument()
+        {
+            using (var dialog = new SaveFileDialog { Filter = "Grasshopper archive (*.gharchive)|*.gharchive" })
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                var archive = new GH_IO.Serialization.GH_Archive();
+                Canvas.Document.Write(archive);
+                archive.WriteToFile(dialog.FileName);
+            }
+        }
+
+        private void OpenDocument()
+        {
+            using (var dialog = new OpenFileDialog { Filter = "Grasshopper archive (*.gharchive)|*.gharchive" })
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                foreach (var obj in Canvas.Document.Objects) Canvas.Document.RemoveObject(obj, false);
+                Canvas.Document = GH_Document.Read(GH_IO.Serialization.GH_Archive.ReadFromFile(dialog.FileName));
+                Canvas.Document.NewSolution(false);
+            }
+        }
     }
 }
 
