@@ -2071,9 +2071,12 @@ namespace GrasshopperAI.Dev
             
             if (_activeInputBox != null && canvas != null)
             {
-                canvas.Controls.Remove(_activeInputBox);
-                _activeInputBox.Dispose();
+                // The field is cleared first: removing or disposing the focused box raises
+                // LostFocus, which calls back here and must find nothing left to remove.
+                var box = _activeInputBox;
                 _activeInputBox = null;
+                canvas.Controls.Remove(box);
+                box.Dispose();
             }
         }
         
@@ -2280,8 +2283,9 @@ namespace GrasshopperAI.Dev
             return (object sender, EventArgs e) =>
             {
                 // Removing the box on Enter or Esc may raise LostFocus again after disposal. The
-                // null-conditional prevents a crash in that case.
-                _inputText = _activeInputBox?.Text ?? "";
+                // null-conditional prevents a crash in that case, and the text TextChanged already
+                // kept stays.
+                _inputText = _activeInputBox?.Text ?? _inputText;
                 RemoveInputTextBox(canvas);
                 ExpireLayout();
                 canvas.Refresh();

@@ -44,6 +44,9 @@ namespace ApiServer
         public int TokenLifetimeSeconds { get; set; } = 3600;
         public string LastSessionId { get; private set; }
 
+        /// <summary>The pause between streamed events.</summary>
+        public int StreamDelayMs { get; set; } = 10;
+
         /// <summary>When set, the chat and fix routes answer this status, as a failing service would.</summary>
         public int? ForcedStatus { get; set; }
 
@@ -420,7 +423,7 @@ namespace ApiServer
         }
 
         /// <summary>Server-sent events: one "data: {json}" line each, then "data: [DONE]".</summary>
-        private static void Stream(HttpListenerContext context, IEnumerable<object> events)
+        private void Stream(HttpListenerContext context, IEnumerable<object> events)
         {
             context.Response.StatusCode = 200;
             context.Response.ContentType = "text/event-stream";
@@ -431,7 +434,7 @@ namespace ApiServer
                 var bytes = Encoding.UTF8.GetBytes("data: " + evt + "\n\n");
                 output.Write(bytes, 0, bytes.Length);
                 output.Flush();
-                Thread.Sleep(10);
+                Thread.Sleep(StreamDelayMs);
             }
             context.Response.Close();
         }
