@@ -83,7 +83,7 @@ namespace Grasshopper.GUI.Canvas
             var canvasPoint = Viewport.UnprojectPoint(e.Location);
             var target = Target(canvasPoint);
             if (target == null) return;
-            var response = respond(target, new GH_CanvasMouseEvent(e.Button, canvasPoint, e.Location, e.Delta));
+            var response = respond(target, new GH_CanvasMouseEvent(e.Button, canvasPoint, e.Location));
             if (response == GH_ObjectResponse.Capture) _captured = target;
             else if (response == GH_ObjectResponse.Release) _captured = null;
         }
@@ -99,14 +99,13 @@ namespace Grasshopper.GUI
 {
     public class GH_CanvasMouseEvent
     {
-        public GH_CanvasMouseEvent(MouseButtons button, PointF canvasLocation, Point controlLocation, int delta)
+        public GH_CanvasMouseEvent(MouseButtons button, PointF canvasLocation, Point controlLocation)
         {
-            Button = button; CanvasLocation = canvasLocation; ControlLocation = controlLocation; Delta = delta;
+            Button = button; CanvasLocation = canvasLocation; ControlLocation = controlLocation;
         }
         public MouseButtons Button { get; }
         public PointF CanvasLocation { get; }
         public Point ControlLocation { get; }
-        public int Delta { get; }
     }
 
     /// <summary>The editor window: a menu strip over the canvas.</summary>

@@ -153,7 +153,6 @@ namespace Grasshopper.Kernel
         public abstract Guid ComponentGuid { get; }
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
         protected virtual Bitmap Icon => null;
-        public Bitmap Icon_24x24 => Icon;
         public IGH_Attributes Attributes { get => m_attributes; set => m_attributes = value; }
         public abstract void CreateAttributes();
         public GH_Document OnPingDocument() => _document;

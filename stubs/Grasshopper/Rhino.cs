@@ -27,9 +27,6 @@ namespace Rhino.Geometry
         public double X, Y, Z;
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public static Point3d Origin => new Point3d(0, 0, 0);
-        public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3d operator +(Point3d a, Vector3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public double DistanceTo(Point3d other) => (this - other).Length;
         public override string ToString() => $"{X},{Y},{Z}";
     }
 
@@ -40,8 +37,6 @@ namespace Rhino.Geometry
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
-        public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public static Vector3d operator *(Vector3d v, double t) => new Vector3d(v.X * t, v.Y * t, v.Z * t);
         public override string ToString() => $"{X},{Y},{Z}";
     }
 
@@ -63,7 +58,6 @@ namespace Rhino.Geometry
     {
         public Point3d From, To;
         public Line(Point3d from, Point3d to) { From = from; To = to; }
-        public double Length => From.DistanceTo(To);
     }
 
     public struct Circle
@@ -84,6 +78,5 @@ namespace Rhino.Geometry
     {
         public double T0, T1;
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
-        public double Length => T1 - T0;
     }
 }

@@ -13,8 +13,6 @@ namespace Grasshopper.Kernel.Types
 {
     public interface IGH_Goo
     {
-        bool IsValid { get; }
-        string TypeName { get; }
         object ScriptVariable();
     }
 
@@ -22,8 +20,6 @@ namespace Grasshopper.Kernel.Types
     {
         public T Value { get; set; }
         protected GH_Goo(T value) { Value = value; }
-        public virtual bool IsValid => Value != null;
-        public virtual string TypeName => typeof(T).Name;
         public object ScriptVariable() => Value;
         public override string ToString() => Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture);
     }
@@ -56,8 +52,6 @@ namespace Grasshopper.Kernel.Data
     public class GH_Structure<T> : IEnumerable<T> where T : IGH_Goo
     {
         private readonly List<T> _items = new List<T>();
-        public int DataCount => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public void Clear() => _items.Clear();
         public void Append(T item) => _items.Add(item);
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
@@ -70,27 +64,19 @@ namespace Grasshopper.Kernel.Parameters.Hints
     public class GH_TypeHint
     {
         public string Name { get; }
-        public Type Type { get; }
-        public GH_TypeHint(string name, Type type) { Name = name; Type = type; }
+        public GH_TypeHint(string name) { Name = name; }
     }
 
+    /// <summary>Knows the hint names the plug-in asks for, in any letter case.</summary>
     public static class GH_TypeHintServer
     {
-        private static readonly Dictionary<string, Type> Known = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> Known = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            { "object", typeof(object) }, { "bool", typeof(bool) }, { "int", typeof(int) }, { "double", typeof(double) },
-            { "string", typeof(string) }, { "Guid", typeof(Guid) }, { "DateTime", typeof(DateTime) }, { "Color", typeof(Color) },
-            { "Point3d", typeof(Point3d) }, { "Vector3d", typeof(Vector3d) }, { "Plane", typeof(Plane) }, { "Line", typeof(Line) },
-            { "Circle", typeof(Circle) }, { "Arc", typeof(Arc) }, { "Interval", typeof(Interval) },
-            { "Curve", null }, { "Surface", null }, { "Brep", null }, { "Mesh", null }, { "Rectangle3d", null }, { "Box", null },
-            { "Transform", null }, { "GeometryBase", null }, { "Interval2D", null },
+            "object", "bool", "int", "double", "string", "Guid", "DateTime", "Color", "Point3d", "Vector3d", "Plane", "Line",
+            "Circle", "Arc", "Interval", "Interval2D", "Curve", "Surface", "Brep", "Mesh", "Rectangle3d", "Box", "Transform", "GeometryBase",
         };
 
-        public static GH_TypeHint FindHintByName(string name)
-        {
-            if (name == null || !Known.TryGetValue(name, out var type)) return null;
-            return new GH_TypeHint(name, type);
-        }
+        public static GH_TypeHint FindHintByName(string name) => name != null && Known.Contains(name) ? new GH_TypeHint(name) : null;
     }
 }
 

@@ -17,11 +17,11 @@ namespace GrasshopperAI.Tests
 
         private static void Submit(Form form, string code)
         {
-            form.Invoke(new Action(() =>
+            Host.OnUi(() =>
             {
                 form.Controls.OfType<TextBox>().Single().Text = code;
                 form.Controls.OfType<Button>().Single(b => b.Text == "Login").PerformClick();
-            }));
+            });
         }
 
         [Fact]
@@ -32,20 +32,17 @@ namespace GrasshopperAI.Tests
             AuthService.AuthStateChanged += counter;
             try
             {
-                using (var form = new PluginCodeForm())
-                {
-                    var thread = Service.ShowDialog(form);
-                    Submit(form, "Paste your 64-character code here...");
-                    Assert.Equal("Please enter a plugin code", Service.StatusOf(form));
-                    Submit(form, "");
-                    Assert.Equal("Please enter a plugin code", Service.StatusOf(form));
-                    Submit(form, new string('0', 64));
-                    Host.WaitFor(() => Service.StatusOf(form) == "Invalid or expired plugin code");
-                    Submit(form, _service.Server.PluginCode);
-                    Assert.True(thread.Join(10000));
-                    Assert.True(form.LoginSuccess);
-                    Assert.Equal(DialogResult.OK, form.DialogResult);
-                }
+                var form = Service.ShowDialog(() => new PluginCodeForm());
+                Submit(form, "Paste your 64-character code here...");
+                Assert.Equal("Please enter a plugin code", Service.StatusOf(form));
+                Submit(form, "");
+                Assert.Equal("Please enter a plugin code", Service.StatusOf(form));
+                Submit(form, new string('0', 64));
+                Host.WaitFor(() => Service.StatusOf(form) == "Invalid or expired plugin code");
+                Submit(form, _service.Server.PluginCode);
+                Host.WaitFor(() => form.IsDisposed);
+                Assert.True(form.LoginSuccess);
+                Assert.Equal(DialogResult.OK, form.DialogResult);
                 Assert.True(AuthService.Instance.IsLoggedIn);
                 Assert.Equal("designer@plugin.example", AuthService.Instance.UserEmail);
                 Assert.Equal(1, changes);

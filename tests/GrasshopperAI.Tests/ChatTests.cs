@@ -46,7 +46,7 @@ public class Mover
             attributes.PerformLayout();
             var think = (RectangleF)typeof(UnifiedPlanariaAttributes).GetField("_thinkModeButtonBounds", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(attributes);
             var centre = new PointF(think.X + think.Width / 2, think.Y + think.Height / 2);
-            attributes.RespondToMouseDown(new GH_Canvas(), new GH_CanvasMouseEvent(MouseButtons.Left, centre, Point.Round(centre), 0));
+            attributes.RespondToMouseDown(new GH_Canvas(), new GH_CanvasMouseEvent(MouseButtons.Left, centre, Point.Round(centre)));
 
             Assert.Contains("Question", Service.Chat(chat, "Staircase please"));
             Assert.StartsWith("Could you tell me more about \"Staircase please\"?", chat.ChatHistory.Last().Content);

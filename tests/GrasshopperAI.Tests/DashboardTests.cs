@@ -45,22 +45,19 @@ namespace GrasshopperAI.Tests
         {
             _service.SignIn();
             var dashboard = new DashboardComponent();
-            using (var form = new FeedbackForm(dashboard))
+            var form = Service.ShowDialog(() => new FeedbackForm(dashboard));
+            Action<string> send = text => Host.OnUi(() =>
             {
-                var thread = Service.ShowDialog(form);
-                Action<string> send = text => form.Invoke(new Action(() =>
-                {
-                    form.Controls.OfType<TextBox>().Single().Text = text;
-                    form.Controls.OfType<Button>().Single(b => b.Text == "Send").PerformClick();
-                }));
+                form.Controls.OfType<TextBox>().Single().Text = text;
+                form.Controls.OfType<Button>().Single(b => b.Text == "Send").PerformClick();
+            });
 
-                send("   ");
-                Assert.Equal("Please enter some feedback", Service.StatusOf(form));
-                Assert.Empty(_service.Bodies("/api/feedback"));
+            send("   ");
+            Assert.Equal("Please enter some feedback", Service.StatusOf(form));
+            Assert.Empty(_service.Bodies("/api/feedback"));
 
-                send("The stairs are great");
-                Assert.True(thread.Join(10000));
-            }
+            send("The stairs are great");
+            Host.WaitFor(() => form.IsDisposed);
             Assert.Equal("The stairs are great", _service.Bodies("/api/feedback").Single()["message"].ToString());
         }
     }

@@ -14,33 +14,23 @@ using Xunit;
 namespace GrasshopperAI.Tests
 {
     /// <summary>
-    /// The stand-in editor window on its own thread with the plug-in's menu registered, as the host
+    /// The stand-in editor window on the tests' window thread with the plug-in's menu registered, as the host
     /// example starts it; input goes through the canvas's own mouse and key handlers.
     /// </summary>
     public class Editor : IDisposable
     {
-        private readonly Thread _thread;
-
         public Editor()
         {
             Assert.NotNull(Host.Server);
             Service = new Service();
-            using (var ready = new ManualResetEventSlim())
+            Host.OnUi(() =>
             {
-                _thread = new Thread(() =>
-                {
-                    Window = new GH_DocumentEditor();
-                    Instances.DocumentEditor = Window;
-                    Instances.ActiveCanvas = Window.Canvas;
-                    Window.Load += (s, e) => ready.Set();
-                    new PlanariaPluginMenu().PriorityLoad();
-                    Application.Run(Window);
-                });
-                _thread.SetApartmentState(ApartmentState.STA);
-                _thread.IsBackground = true;
-                _thread.Start();
-                Assert.True(ready.Wait(20000));
-            }
+                Window = new GH_DocumentEditor();
+                Instances.DocumentEditor = Window;
+                Instances.ActiveCanvas = Window.Canvas;
+                Window.Show();
+                new PlanariaPluginMenu().PriorityLoad();
+            });
             Host.WaitFor(() => OnUi(() => Window.MainMenuStrip.Items.Cast<ToolStripItem>().Any(i => i.Text == "Planaria")));
         }
 

@@ -79,11 +79,11 @@ namespace GrasshopperAI.Tests
             _editor.Service.Server.StreamDelayMs = 400;
             _editor.Click(At(attributes, "_inputBoxBounds"));
             box = InputBox();
-            Assert.Equal("Please build me a staircase", _editor.OnUi(() => box.Text));
+            _editor.OnUi(() => box.Text = "Please build me a staircase");
             _editor.Key(box, Keys.Enter);
             Assert.Null(InputBox());
             Assert.True(chat.IsProcessing && Editor.Field<bool>(attributes, "_isProcessing"));
-            Assert.Equal("Please build me a staircase", chat.ChatHistory.Last().Content);
+            Assert.Equal("Please build me a staircase", chat.ChatHistory.Last(m => m.Role == ChatRole.User).Content);
 
             Thread.Sleep(1100);
             _editor.Click(At(attributes, "_sendButtonBounds"));

@@ -25,7 +25,33 @@ namespace GrasshopperAI.Tests
             Environment.SetEnvironmentVariable("GRASSHOPPERAI_API_URL", "http://127.0.0.1:9");
             Instances.ComponentServer = new GH_ComponentServer();
             Instances.ComponentServer.LoadAssembly(typeof(UnifiedPlanariaComponent).Assembly);
+
+            // One thread with a message loop for every window the tests open, as a desktop has.
+            // The thread touches no member of this class: it would wait for this constructor.
+            System.Windows.Forms.Form ui = null;
+            using (var ready = new ManualResetEventSlim())
+            {
+                var thread = new Thread(() =>
+                {
+                    ui = new System.Windows.Forms.Form();
+                    ui.CreateControl();
+                    var handle = ui.Handle;
+                    ready.Set();
+                    System.Windows.Forms.Application.Run();
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.IsBackground = true;
+                thread.Start();
+                ready.Wait();
+            }
+            Ui = ui;
         }
+
+        private static System.Windows.Forms.Form Ui { get; set; }
+
+        public static void OnUi(Action action) => Ui.Invoke(action);
+
+        public static T OnUi<T>(Func<T> func) => (T)Ui.Invoke(func);
 
         public static GH_ComponentServer Server => Instances.ComponentServer;
 

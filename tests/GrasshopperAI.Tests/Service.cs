@@ -48,20 +48,17 @@ namespace GrasshopperAI.Tests
             return statuses;
         }
 
-        /// <summary>Shows a dialog on its own thread, as the dashboard does, and returns once it is up.</summary>
-        public static Thread ShowDialog(Form form)
+        /// <summary>Makes a dialog on the tests' window thread and shows it there.</summary>
+        public static T ShowDialog<T>(Func<T> create) where T : Form
         {
-            var thread = new Thread(() => form.ShowDialog());
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            Host.WaitFor(() => form.IsHandleCreated && form.Visible);
-            return thread;
+            var form = Host.OnUi(() => { var f = create(); f.Show(); return f; });
+            Host.WaitFor(() => Host.OnUi(() => form.Visible));
+            return form;
         }
 
         /// <summary>The dialog's status line.</summary>
-        public static string StatusOf(Form form) => (string)form.Invoke(new Func<string>(() =>
-            ((Label)form.GetType().GetField("_statusLabel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).Text));
+        public static string StatusOf(Form form) => Host.OnUi(() =>
+            ((Label)form.GetType().GetField("_statusLabel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).Text);
 
         /// <summary>Waits for a message box or dialog with this title and clicks one of its buttons.</summary>
         public static void Answer(string title, string button)
