@@ -130,11 +130,14 @@ public class Mover
             _service.SignIn();
             var chat = Host.NewChat();
             var statuses = new System.Collections.Generic.List<string>();
+            using (Host.UiThreadEditor())
             using (var done = new ManualResetEventSlim())
             {
                 chat.ProcessChat("Make a grid of points", s => statuses.Add(s), () => done.Set());
                 Service.Answer("Credits Used Up", "No");
                 Assert.True(done.Wait(10000));
+                // the box was shown inside the error callback, which ends once it is answered
+                Host.WaitFor(() => statuses.Contains("Limit"));
             }
             Assert.Equal("Your credits for this month are used up.\n\nUpgrade your plan to continue generating components.", chat.ChatHistory.Last().Content);
             Assert.Equal("Limit", statuses.Last());

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Grasshopper.Kernel;
 using GrasshopperAI.Services;
 using Xunit;
@@ -84,17 +83,16 @@ namespace GrasshopperAI.Tests
         [Fact]
         public void HandleApiErrorAtTheLimitAsksToUpgrade()
         {
-            (string text, GH_RuntimeMessageLevel level, string message) handled = default;
-            var thread = new Thread(() => handled = Handle("API error: 429 - Usage limit reached"));
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-
-            Service.Answer("Credits Used Up", "No");
-            Assert.True(thread.Join(10000));
-
-            Assert.StartsWith("Your credits for this month are used up.", handled.text);
-            Assert.Equal(GH_RuntimeMessageLevel.Warning, handled.level);
-            Assert.Equal("Usage limit reached. Please upgrade your plan or wait for reset.", handled.message);
+            var chat = Host.NewChat();
+            string text;
+            using (Host.UiThreadEditor())
+            {
+                text = AIComponentHelper.HandleApiError(chat, "API error: 429 - Usage limit reached");
+                Service.Answer("Credits Used Up", "No");
+            }
+            Assert.StartsWith("Your credits for this month are used up.", text);
+            Assert.Equal(GH_RuntimeMessageLevel.Warning, chat.RuntimeMessageLevel);
+            Assert.Equal("Usage limit reached. Please upgrade your plan or wait for reset.", chat.RuntimeMessages(GH_RuntimeMessageLevel.Warning).Single());
         }
     }
 }

@@ -49,6 +49,23 @@ namespace GrasshopperAI.Tests
 
         private static System.Windows.Forms.Form Ui { get; set; }
 
+        /// <summary>
+        /// While the result is held, an editor on the window thread makes RhinoApp.InvokeOnUiThread
+        /// go there, as in Rhino, so dialogs the plug-in opens that way share that thread.
+        /// </summary>
+        public static IDisposable UiThreadEditor()
+        {
+            Instances.DocumentEditor = OnUi(() => { var editor = new Grasshopper.GUI.GH_DocumentEditor(); editor.CreateControl(); var handle = editor.Handle; return editor; });
+            return new Scope(() => Instances.DocumentEditor = null);
+        }
+
+        private class Scope : IDisposable
+        {
+            private readonly Action _end;
+            public Scope(Action end) { _end = end; }
+            public void Dispose() => _end();
+        }
+
         public static void OnUi(Action action) => Ui.Invoke(action);
 
         public static T OnUi<T>(Func<T> func) => (T)Ui.Invoke(func);
