@@ -252,10 +252,12 @@ namespace ApiServer
             return string.Concat(data.Select(b => b.ToString("x2")));
         }
 
+        /// <summary>Time until the monthly reset, in whole days.</summary>
         private static int SecondsToMonthEnd()
         {
             var now = DateTime.UtcNow;
-            return (int)(new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(1) - now).TotalSeconds;
+            var left = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(1) - now;
+            return (int)Math.Ceiling(left.TotalDays) * 86400;
         }
 
         private object UsageSummary()

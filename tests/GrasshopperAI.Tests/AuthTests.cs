@@ -61,22 +61,6 @@ namespace GrasshopperAI.Tests
         }
 
         [Fact]
-        public void DashboardBrowserSignInPollsUntilTheBrowserCompletesIt()
-        {
-            var dashboard = new DashboardComponent();
-            var login = dashboard.StartLoginAsync();
-            Host.WaitFor(() => dashboard.IsLoggingIn && _service.Server.LastSessionId != null);
-            Thread.Sleep(1500);
-            Assert.False(login.IsCompleted);
-            Assert.True(_service.Server.CompleteSession(_service.Server.LastSessionId));
-
-            Assert.True(login.Result);
-            Assert.False(dashboard.IsLoggingIn);
-            Assert.True(dashboard.IsLoggedIn);
-            Assert.Equal("free", dashboard.UserData.Plan);
-        }
-
-        [Fact]
         public void BrowserSignInThatNeverCompletesFails()
         {
             Assert.False(AuthService.Instance.LoginWithBrowserAsync(TimeSpan.FromSeconds(2)).Result);

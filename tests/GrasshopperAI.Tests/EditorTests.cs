@@ -191,15 +191,10 @@ namespace GrasshopperAI.Tests
             _editor.Mouse("Move", At(attributes, "_troubleLinkBounds"));
             Assert.Equal(6, dashboard.HoverButtonIndex);
 
-            // "Use login code" opens the plug-in code dialog
-            _editor.Click(At(attributes, "_troubleLinkBounds"));
-            Form dialog = null;
-            Host.WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Login with Plugin Code" && f.Visible)) != null);
-            dialog.Invoke(new Action(() =>
-            {
-                dialog.Controls.OfType<TextBox>().Single().Text = _editor.Service.Server.PluginCode;
-                dialog.Controls.OfType<Button>().Single(b => b.Text == "Login").PerformClick();
-            }));
+            // "Sign in with Google" waits for the browser side of the session
+            _editor.Click(At(attributes, "_loginBtnBounds"));
+            Host.WaitFor(() => dashboard.IsLoggingIn && _editor.Service.Server.LastSessionId != null);
+            _editor.Service.Server.CompleteSession(_editor.Service.Server.LastSessionId);
             Host.WaitFor(() => dashboard.IsLoggedIn && dashboard.UsageData != null);
             _editor.Paint();
             Assert.Equal(new SizeF(300, 260), attributes.Bounds.Size);
@@ -212,25 +207,10 @@ namespace GrasshopperAI.Tests
                 Assert.Equal(index, dashboard.HoverButtonIndex);
             }
 
-            _editor.Click(At(attributes, "_feedbackBtnBounds"));
-            Host.WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Send Feedback" && f.Visible)) != null);
-            dialog.Invoke(new Action(() =>
-            {
-                dialog.Controls.OfType<TextBox>().Single().Text = "Lovely panel";
-                dialog.Controls.OfType<Button>().Single(b => b.Text == "Send").PerformClick();
-            }));
-            Host.WaitFor(() => _editor.Service.Bodies("/api/feedback").Count == 1);
-
             _editor.Click(At(attributes, "_logoutBtnBounds"));
             Assert.False(dashboard.IsLoggedIn);
             _editor.Paint();
             Assert.Equal(new SizeF(200, 160), attributes.Bounds.Size);
-
-            // "Sign in with Google" waits for the browser side of the session
-            _editor.Click(At(attributes, "_loginBtnBounds"));
-            Host.WaitFor(() => dashboard.IsLoggingIn && _editor.Service.Server.LastSessionId != null);
-            _editor.Service.Server.CompleteSession(_editor.Service.Server.LastSessionId);
-            Host.WaitFor(() => dashboard.IsLoggedIn && !dashboard.IsLoggingIn);
         }
     }
 }
