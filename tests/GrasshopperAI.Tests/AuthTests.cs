@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using GrasshopperAI.Auth;
-using GrasshopperAI.Components;
 using GrasshopperAI.UI;
 using Xunit;
 
