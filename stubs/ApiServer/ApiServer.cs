@@ -348,8 +348,11 @@ namespace ApiServer
             Json(context, 200, new { success = true, data = Describe(fixedCode, "") });
         }
 
-        private static string Field(JObject message, string name) =>
-            message?.GetValue(name, StringComparison.OrdinalIgnoreCase)?.Type == JTokenType.Null ? null : message?.GetValue(name, StringComparison.OrdinalIgnoreCase)?.ToString();
+        private static string Field(JObject message, string name)
+        {
+            var value = message?.GetValue(name, StringComparison.OrdinalIgnoreCase);
+            return value == null || value.Type == JTokenType.Null ? null : value.ToString();
+        }
 
         private static string ExtractCode(string message)
         {
@@ -404,21 +407,17 @@ namespace ApiServer
             catch (Exception) { return value; }
         }
 
-        private static void Json(HttpListenerContext context, int status, object body)
-        {
-            var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
-        }
+        private static void Json(HttpListenerContext context, int status, object body) =>
+            Send(context, status, "application/json", JsonConvert.SerializeObject(body));
 
-        private static void Html(HttpListenerContext context, int status, string content)
+        private static void Html(HttpListenerContext context, int status, string content) =>
+            Send(context, status, "text/html", $"<!DOCTYPE html><html><body>{content}</body></html>");
+
+        private static void Send(HttpListenerContext context, int status, string contentType, string text)
         {
-            var bytes = Encoding.UTF8.GetBytes($"<!DOCTYPE html><html><body>{content}</body></html>");
+            var bytes = Encoding.UTF8.GetBytes(text);
             context.Response.StatusCode = status;
-            context.Response.ContentType = "text/html";
+            context.Response.ContentType = contentType;
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
