@@ -363,7 +363,7 @@ namespace GrasshopperAI.Dev
                         // User bubble is max 75% width, with 16px text padding
                         float maxBubbleWidth = availableWidth * 0.75f;
                         var textSize = g.MeasureString(msg.Content, font, (int)(maxBubbleWidth - 16));
-                        float textHeight = textSize.Height + 16;
+                        float textHeight = textSize.Height + 16 + ImageAreaHeight(msg, textSize.Height);
                         contentHeight += roleLabelHeight + textHeight + BubblePadding;
                     }
                     else
@@ -384,6 +384,17 @@ namespace GrasshopperAI.Dev
             
             // Container height is clamped between min and max, then scrolls
             return Math.Max(ChatHistoryMinHeight, Math.Min(contentHeight, ChatHistoryMaxHeight));
+        }
+        
+        /// <summary>
+        /// A user message's image as RenderChatHistory draws it: the longer side scaled to 80 px,
+        /// then a 6 px gap when text follows.
+        /// </summary>
+        private static float ImageAreaHeight(ChatMessage msg, float textHeight)
+        {
+            if (!msg.HasImage || msg.ImageThumbnail == null) return 0;
+            float scale = Math.Min(80f / msg.ImageThumbnail.Width, 80f / msg.ImageThumbnail.Height);
+            return msg.ImageThumbnail.Height * scale + (textHeight > 0 ? 6 : 0);
         }
         
         private void RecalculateTotalChatHeight(Graphics graphics)
@@ -409,7 +420,7 @@ namespace GrasshopperAI.Dev
                     {
                         float maxBubbleWidth = availableWidth * 0.75f;
                         var textSize = graphics.MeasureString(msg.Content, font, (int)(maxBubbleWidth - 16));
-                        float textHeight = textSize.Height + 16;
+                        float textHeight = textSize.Height + 16 + ImageAreaHeight(msg, textSize.Height);
                         contentHeight += roleLabelHeight + textHeight + BubblePadding;
                     }
                     else

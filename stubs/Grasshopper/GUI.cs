@@ -1,5 +1,5 @@
 // Stand-in for Grasshopper's canvas, editor window and object attributes: the canvas shows one
-// document, paints each object's attributes and routes the mouse to the object under it.
+// document, paints each object's attributes, routes the mouse to the object under it and pans.
 using System;
 using System.Drawing;
 using System.Linq;
@@ -13,15 +13,17 @@ namespace Grasshopper.GUI.Canvas
     public enum GH_CanvasChannel { Wires, Objects }
     public enum GH_ObjectResponse { Ignore, Handled, Capture, Release }
 
-    /// <summary>Canvas and control coordinates are the same: zoom 1 and no pan.</summary>
+    /// <summary>Canvas and control coordinates differ by the pan offset; the zoom stays 1.</summary>
     public class GH_Viewport
     {
         private readonly Control _control;
         internal GH_Viewport(Control control) { _control = control; }
         public float Zoom => 1f;
-        public PointF MidPoint => new PointF(_control.Width / 2f, _control.Height / 2f);
-        public PointF ProjectPoint(PointF point) => point;
-        public PointF UnprojectPoint(PointF point) => point;
+        /// <summary>Where the canvas origin lies in the control.</summary>
+        internal PointF Offset { get; set; }
+        public PointF MidPoint => UnprojectPoint(new PointF(_control.Width / 2f, _control.Height / 2f));
+        public PointF ProjectPoint(PointF point) => new PointF(point.X + Offset.X, point.Y + Offset.Y);
+        public PointF UnprojectPoint(PointF point) => new PointF(point.X - Offset.X, point.Y - Offset.Y);
     }
 
     public delegate void CanvasPaintEventHandler(GH_Canvas sender);
@@ -29,6 +31,7 @@ namespace Grasshopper.GUI.Canvas
     public class GH_Canvas : Control
     {
         private IGH_Attributes _captured;
+        private Point? _panFrom;
 
         public GH_Canvas()
         {
@@ -55,14 +58,20 @@ namespace Grasshopper.GUI.Canvas
             return true;
         }
 
-        /// <summary>Lays out and renders every object (wires, then objects), then the widgets.</summary>
+        /// <summary>
+        /// Lays out and renders every object (wires, then objects) in canvas coordinates, then the
+        /// widgets in control coordinates.
+        /// </summary>
         public void Render(Graphics graphics)
         {
             Graphics = graphics;
             var objects = Document.Objects.Where(o => o.Attributes != null).ToList();
             foreach (var o in objects) o.Attributes.PerformLayout();
+            var state = graphics.Save();
+            graphics.TranslateTransform(Viewport.Offset.X, Viewport.Offset.Y);
             foreach (var channel in new[] { GH_CanvasChannel.Wires, GH_CanvasChannel.Objects })
                 foreach (var o in objects) o.Attributes.RenderToCanvas(this, channel);
+            graphics.Restore(state);
             CanvasPostPaintWidgets?.Invoke(this);
             Graphics = null;
         }
@@ -88,9 +97,34 @@ namespace Grasshopper.GUI.Canvas
             else if (response == GH_ObjectResponse.Release) _captured = null;
         }
 
-        protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); Focus(); Route(e, (a, ev) => a.RespondToMouseDown(this, ev)); }
-        protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); Route(e, (a, ev) => a.RespondToMouseMove(this, ev)); }
-        protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); Route(e, (a, ev) => a.RespondToMouseUp(this, ev)); }
+        /// <summary>Dragging with the right button on an empty part of the canvas pans the view.</summary>
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            base.OnMouseDown(e);
+            Focus();
+            if (e.Button == MouseButtons.Right && Target(Viewport.UnprojectPoint(e.Location)) == null) _panFrom = e.Location;
+            else Route(e, (a, ev) => a.RespondToMouseDown(this, ev));
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            if (_panFrom is Point from)
+            {
+                Viewport.Offset = new PointF(Viewport.Offset.X + e.X - from.X, Viewport.Offset.Y + e.Y - from.Y);
+                _panFrom = e.Location;
+                Invalidate();
+            }
+            else Route(e, (a, ev) => a.RespondToMouseMove(this, ev));
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            base.OnMouseUp(e);
+            if (_panFrom != null) _panFrom = null;
+            else Route(e, (a, ev) => a.RespondToMouseUp(this, ev));
+        }
+
         protected override void OnMouseDoubleClick(MouseEventArgs e) { base.OnMouseDoubleClick(e); Route(e, (a, ev) => a.RespondToMouseDoubleClick(this, ev)); }
     }
 }

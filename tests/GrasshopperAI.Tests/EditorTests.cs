@@ -100,19 +100,7 @@ namespace GrasshopperAI.Tests
             _editor.Click(At(attributes, "_thinkModeButtonBounds"));
             Assert.Equal("medium", attributes.ThinkingMode);
 
-            // the + button's file dialog, answered with a picture file
-            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gai-picture.png");
-            new Bitmap(120, 80).Save(file, System.Drawing.Imaging.ImageFormat.Png);
-            var add = At(attributes, "_addImageButtonBounds");
-            _editor.Window.BeginInvoke(new Action(() => _editor.Click(add)));
-            Form dialog = null;
-            Host.WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "選擇圖片")) != null);
-            dialog.Invoke(new Action(() =>
-            {
-                Controls(dialog).OfType<ComboBox>().First(c => c.Visible && c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
-                Controls(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
-            }));
-            Host.WaitFor(() => Editor.Field<Image>(attributes, "_pendingImageThumbnail") != null);
+            AttachPicture(attributes, 120, 80);
             _editor.Paint();
             _editor.Click(At(attributes, "_thumbnailRemoveBounds"));
             Assert.Null(Editor.Field<Image>(attributes, "_pendingImageThumbnail"));
@@ -125,6 +113,75 @@ namespace GrasshopperAI.Tests
             _editor.Click(At(attributes, "_chatToggleBounds"));
             _editor.Paint();
             Assert.Equal(open, attributes.Bounds);
+        }
+
+        /// <summary>The + button's file dialog, answered with a picture file.</summary>
+        private void AttachPicture(UnifiedPlanariaAttributes attributes, int width, int height)
+        {
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gai-picture.png");
+            new Bitmap(width, height).Save(file, System.Drawing.Imaging.ImageFormat.Png);
+            var add = At(attributes, "_addImageButtonBounds");
+            _editor.Window.BeginInvoke(new Action(() => _editor.Click(add)));
+            Form dialog = null;
+            Host.WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "選擇圖片")) != null);
+            dialog.Invoke(new Action(() =>
+            {
+                Controls(dialog).OfType<ComboBox>().First(c => c.Visible && c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                Controls(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+            }));
+            Host.WaitFor(() => Editor.Field<Image>(attributes, "_pendingImageThumbnail") != null);
+        }
+
+        [Fact]
+        public void ReplyAfterAnImageMessageScrollsIntoView()
+        {
+            _editor.Service.SignIn();
+            var (chat, attributes) = PlaceChat();
+            AttachPicture(attributes, 300, 200);
+            _editor.Paint();
+            _editor.Click(At(attributes, "_inputBoxBounds"));
+            var box = InputBox();
+            _editor.OnUi(() => box.Text = "what do you see here");
+            _editor.Key(box, Keys.Enter);
+            Host.WaitFor(() => !chat.IsProcessing && chat.ChatHistory.Last().Role == ChatRole.Assistant);
+            Assert.True(chat.ChatHistory.Single(m => m.Role == ChatRole.User).HasImage);
+
+            var history = Editor.Field<RectangleF>(attributes, "_chatHistoryBounds");
+            _editor.Mouse("Wheel", Editor.Centre(history), delta: -120 * 20);
+            _editor.Paint();
+            history = Editor.Field<RectangleF>(attributes, "_chatHistoryBounds");
+            var reply = Editor.Field<System.Collections.Generic.List<(RectangleF bounds, string content)>>(attributes, "_messageBounds").Last();
+            Assert.Equal(chat.ChatHistory.Last().Content, reply.content);
+            Assert.True(reply.bounds.Top >= history.Top && reply.bounds.Bottom <= history.Bottom, $"{reply.bounds} outside {history}");
+        }
+
+        private void Pan(int up)
+        {
+            _editor.Mouse("Down", new PointF(40, 600), MouseButtons.Right);
+            _editor.Mouse("Move", new PointF(40, 600 - up), MouseButtons.Right);
+            _editor.Mouse("Up", new PointF(40, 600 - up), MouseButtons.Right);
+        }
+
+        [Fact]
+        public void RightDragPansTheViewUnderTheChat()
+        {
+            var (_, attributes) = PlaceChat();
+            var centre = _editor.Canvas.Viewport.MidPoint;
+            Pan(300);
+            try
+            {
+                Assert.Equal(new PointF(centre.X, centre.Y + 300), _editor.Canvas.Viewport.MidPoint);
+                _editor.Paint();
+                var input = _editor.Canvas.Viewport.ProjectPoint(At(attributes, "_inputBoxBounds"));
+                _editor.Click(input);
+                var box = InputBox();
+                Assert.True(_editor.OnUi(() => box.Bounds).Contains(Point.Round(input)));
+                _editor.Key(box, Keys.Escape);
+                _editor.Settle();
+                var next = _editor.Place<UnifiedPlanariaComponent>("Chat to Planaria");
+                Assert.Equal(_editor.Canvas.Viewport.MidPoint, next.Attributes.Pivot);
+            }
+            finally { Pan(-300); }
         }
 
         private static System.Collections.Generic.IEnumerable<Control> Controls(Control parent) =>
