@@ -11,6 +11,7 @@ using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
+using Newtonsoft.Json;
 using Rhino.Geometry;
 
 namespace Grasshopper
@@ -302,6 +303,14 @@ namespace Grasshopper.Kernel
                 writer.SetString($"{side}_{i}_Description", p.Description ?? "");
                 writer.SetInt32($"{side}_{i}_Access", (int)p.Access);
                 writer.SetInt32($"{side}_{i}_Optional", p.Optional ? 1 : 0);
+                // persistent data: each item's goo class and its value as JSON
+                var data = (p as IGH_PersistentData)?.PersistentGoo.ToList() ?? new List<IGH_Goo>();
+                writer.SetInt32($"{side}_{i}_DataCount", data.Count);
+                for (int j = 0; j < data.Count; j++)
+                {
+                    writer.SetString($"{side}_{i}_Data_{j}_Class", data[j].GetType().AssemblyQualifiedName);
+                    writer.SetString($"{side}_{i}_Data_{j}", JsonConvert.SerializeObject(data[j].ScriptVariable()));
+                }
             }
         }
 
@@ -320,6 +329,12 @@ namespace Grasshopper.Kernel
                 p.Description = reader.GetString($"{side}_{i}_Description");
                 p.Access = (GH_ParamAccess)reader.GetInt32($"{side}_{i}_Access");
                 p.Optional = reader.GetInt32($"{side}_{i}_Optional") == 1;
+                for (int j = 0; j < reader.GetInt32($"{side}_{i}_DataCount"); j++)
+                {
+                    var gooType = Type.GetType(reader.GetString($"{side}_{i}_Data_{j}_Class"));
+                    var value = JsonConvert.DeserializeObject(reader.GetString($"{side}_{i}_Data_{j}"), gooType.GetProperty("Value").PropertyType);
+                    ((IGH_PersistentData)p).Append((IGH_Goo)Activator.CreateInstance(gooType, value));
+                }
                 register(p);
             }
         }
@@ -328,6 +343,7 @@ namespace Grasshopper.Kernel
     internal interface IGH_PersistentData
     {
         IEnumerable<IGH_Goo> PersistentGoo { get; }
+        void Append(IGH_Goo goo);
     }
 
     public abstract class GH_Param<T> : GH_ActiveObject, IGH_Param where T : class, IGH_Goo
@@ -358,6 +374,7 @@ namespace Grasshopper.Kernel
         protected GH_PersistentParam(string typeName) : base(typeName) { }
         public GH_Structure<T> PersistentData { get; } = new GH_Structure<T>();
         IEnumerable<IGH_Goo> IGH_PersistentData.PersistentGoo => PersistentData.Cast<IGH_Goo>();
+        void IGH_PersistentData.Append(IGH_Goo goo) => PersistentData.Append((T)goo);
     }
 
     /// <summary>Reads the component's input data and writes its outputs' volatile data.</summary>

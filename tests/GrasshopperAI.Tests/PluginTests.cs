@@ -144,7 +144,17 @@ public class Adder
         public void WriteThenReadRestoresCodeLabelChatAndParameters()
         {
             var chat = Host.NewChat();
-            ComponentGenerator.SyncComponentParameters(chat, Generated());
+            var generated = Generated();
+            generated.ParameterAccess.Remove("b");
+            // defaults of each kind the generator infers: a flag, nested geometry and a colour besides the numbers
+            foreach (var (name, type) in new[] { ("open", "bool"), ("circle", "Circle"), ("colour", "Color") })
+            {
+                generated.InputParameters.Add(name);
+                generated.ParameterTypes[name] = type;
+                generated.ParameterDefaultValues[name] = null;
+            }
+            generated.ParameterAccess["open"] = "list";
+            ComponentGenerator.SyncComponentParameters(chat, generated);
             chat.SetSourceCode(AddCode);
             chat.SetLabel("Adder");
             var archive = new GH_Archive();
@@ -152,11 +162,14 @@ public class Adder
 
             var loaded = new UnifiedPlanariaComponent();
             loaded.Read(archive);
+            new GH_Document().AddObject(loaded, true);
+            Assert.Equal("9.5", Host.Values(loaded.Params.Output[0]));
+            Assert.Equal(chat.Params.Input.Select(p => p.VolatileData.Single().ScriptVariable()), loaded.Params.Input.Select(p => p.VolatileData.Single().ScriptVariable()));
             Assert.Equal(AddCode, loaded.GetSourceCode());
             Assert.Equal("Adder", loaded.Message);
             Assert.Equal(chat.ChatHistory.Select(m => m.Content), loaded.ChatHistory.Select(m => m.Content));
-            Assert.Equal(new[] { "a", "b" }, loaded.Params.Input.Select(p => p.NickName));
-            Assert.Equal(GH_ParamAccess.list, loaded.Params.Input[1].Access);
+            Assert.Equal(new[] { "a", "b", "open", "circle", "colour" }, loaded.Params.Input.Select(p => p.NickName));
+            Assert.Equal(GH_ParamAccess.list, loaded.Params.Input[2].Access);
             Assert.IsType<Param_Number>(loaded.Params.Output.Single());
         }
 
