@@ -161,7 +161,10 @@ namespace ApiServer
                     var sessionId = NewToken(8);
                     lock (_lock) _sessions[sessionId] = false;
                     LastSessionId = sessionId;
-                    Json(context, 200, new { sessionId, url = $"{BaseUrl}/auth/complete/{sessionId}" });
+                    var url = $"{BaseUrl}/auth/complete/{sessionId}";
+                    // the browser may not open: opening this address finishes the sign-in
+                    Console.WriteLine($"Sign-in session: {url}");
+                    Json(context, 200, new { sessionId, url });
                     return;
                 case "/api/auth/refresh":
                     var refreshToken = body["refreshToken"]?.ToString() ?? "";
