@@ -303,13 +303,13 @@ namespace Grasshopper.Kernel
                 writer.SetString($"{side}_{i}_Description", p.Description ?? "");
                 writer.SetInt32($"{side}_{i}_Access", (int)p.Access);
                 writer.SetInt32($"{side}_{i}_Optional", p.Optional ? 1 : 0);
-                // persistent data: each item's goo class and its value as JSON
-                var data = (p as IGH_PersistentData)?.PersistentGoo.ToList() ?? new List<IGH_Goo>();
+                // persistent data: each item's value type and the value as JSON
+                var data = (p as IGH_PersistentData)?.PersistentGoo.Select(g => g.ScriptVariable()).ToList() ?? new List<object>();
                 writer.SetInt32($"{side}_{i}_DataCount", data.Count);
                 for (int j = 0; j < data.Count; j++)
                 {
                     writer.SetString($"{side}_{i}_Data_{j}_Class", data[j].GetType().AssemblyQualifiedName);
-                    writer.SetString($"{side}_{i}_Data_{j}", JsonConvert.SerializeObject(data[j].ScriptVariable()));
+                    writer.SetString($"{side}_{i}_Data_{j}", JsonConvert.SerializeObject(data[j]));
                 }
             }
         }
@@ -331,9 +331,8 @@ namespace Grasshopper.Kernel
                 p.Optional = reader.GetInt32($"{side}_{i}_Optional") == 1;
                 for (int j = 0; j < reader.GetInt32($"{side}_{i}_DataCount"); j++)
                 {
-                    var gooType = Type.GetType(reader.GetString($"{side}_{i}_Data_{j}_Class"));
-                    var value = JsonConvert.DeserializeObject(reader.GetString($"{side}_{i}_Data_{j}"), gooType.GetProperty("Value").PropertyType);
-                    ((IGH_PersistentData)p).Append((IGH_Goo)Activator.CreateInstance(gooType, value));
+                    var value = JsonConvert.DeserializeObject(reader.GetString($"{side}_{i}_Data_{j}"), Type.GetType(reader.GetString($"{side}_{i}_Data_{j}_Class")));
+                    ((IGH_PersistentData)p).Append(GH_Convert.ToGoo(value));
                 }
                 register(p);
             }
