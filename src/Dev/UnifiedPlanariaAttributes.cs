@@ -1671,6 +1671,8 @@ namespace GrasshopperAI.Dev
                 try { Clipboard.SetText(content); } catch { }
             };
             menu.Items.Add(copyItem);
+            // Disposed once closed, after the click that closed it has run.
+            menu.Closed += (s, e) => canvas.BeginInvoke(new Action(menu.Dispose));
             menu.Show(canvas, location);
         }
         
@@ -2085,9 +2087,12 @@ namespace GrasshopperAI.Dev
                 // The field is cleared first: removing or disposing the focused box raises
                 // LostFocus, which calls back here and must find nothing left to remove.
                 var box = _activeInputBox;
+                var font = box.Font;
                 _activeInputBox = null;
                 canvas.Controls.Remove(box);
                 box.Dispose();
+                // The box's own font is not disposed with it.
+                font.Dispose();
             }
         }
         
@@ -2099,7 +2104,7 @@ namespace GrasshopperAI.Dev
             try
             {
                 // 釋放之前的縮略圖
-                _pendingImageThumbnail?.Dispose();
+                ClearPendingImage();
                 
                 // 使用 ImageHelper 處理
                 var (base64, mimeType, thumbnail) = ImageHelper.ProcessImage(image);

@@ -69,9 +69,6 @@ namespace GrasshopperAI.Dev
         public UnifiedPlanariaComponent()
             : base("Planaria", "Planaria", "AI-powered C# component with chat interface", "Planaria", "Tools")
         {
-            // A static event holds a reference to this node; it is removed in RemovedFromDocument,
-            // which keeps deleted nodes from being kept alive and re-solved.
-            Auth.AuthService.AuthStateChanged += OnAuthStateChanged;
             // The greeting is seeded into the history, so the welcome-message branch in
             // SolveInstance applies only after Read loads an empty chat.
             _chatHistory.Add(new ChatMessage(ChatRole.Assistant, ChatGreeting));
@@ -88,6 +85,15 @@ namespace GrasshopperAI.Dev
                 }));
             }
             catch (Exception) { }
+        }
+
+        public override void AddedToDocument(GH_Document document)
+        {
+            // A static event holds a reference to this node; it is taken here, also when undo
+            // restores the node, and removed in RemovedFromDocument, which keeps deleted nodes
+            // and nodes never added from being kept alive and re-solved.
+            Auth.AuthService.AuthStateChanged += OnAuthStateChanged;
+            base.AddedToDocument(document);
         }
 
         public override void RemovedFromDocument(GH_Document document)
@@ -694,6 +700,12 @@ namespace GrasshopperAI.Dev
                         }
                     }));
                 }
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                {
+                    // A request cancelled before its reply started ends quietly, as one cancelled
+                    // while streaming does.
+                    Rhino.RhinoApp.InvokeOnUiThread(new Action(finishProcessing));
+                }
                 catch (Exception ex)
                 {
                     Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
@@ -708,9 +720,11 @@ namespace GrasshopperAI.Dev
                 }
 
                 // Clears the busy flag and signals the caller; every path through the task must
-                // end here exactly once, or the UI stays busy or onComplete fires twice.
+                // end here exactly once, or the UI stays busy or onComplete fires twice. A
+                // cancelled request that a newer one has replaced leaves both to the newer one.
                 void finishProcessing()
                 {
+                    if (_chatCancellation.Token != cancellationToken) return;
                     _isProcessing = false;
                     onComplete?.Invoke();
                 }
@@ -722,7 +736,8 @@ namespace GrasshopperAI.Dev
             if (_chatCancellation != null)
             {
                 // The flag is cleared at once so a new message can be sent; the cancelled task
-                // still posts its final callbacks later and calls finishProcessing again.
+                // still posts its final callbacks later, and its finishProcessing does nothing
+                // once a new message has been sent.
                 _chatCancellation.Cancel();
                 _isProcessing = false;
             }

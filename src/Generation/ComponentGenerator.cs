@@ -30,7 +30,7 @@ namespace GrasshopperAI.Generation
             if (string.IsNullOrWhiteSpace(access))
                 return GH_ParamAccess.item;
             
-            switch (access.ToLower())
+            switch (access.ToLowerInvariant())
             {
                 case "list":
                     return GH_ParamAccess.list;
@@ -1302,7 +1302,9 @@ namespace GrasshopperAI.Generation
                             var access = oldParam.Access;
                             
                             // The old parameter is removed before the new one is registered at the
-                            // same index, so the input order seen by the script stays the same.
+                            // same index, so the input order seen by the script stays the same; its
+                            // wires are taken over by the new one.
+                            var sources = oldParam.Sources.ToList();
                             component.Params.UnregisterInputParameter(oldParam);
                             
                             // CreateTypedParameter already falls back itself, so the second
@@ -1321,6 +1323,7 @@ namespace GrasshopperAI.Generation
                                 strongParam.Access = ParseAccess(fixedResult.ParameterAccess[paramName]);
                             
                             component.Params.RegisterInputParam(strongParam, index);
+                            foreach (var source in sources) strongParam.AddSource(source);
                             
                             // Defaults are only applied after registration and only when the
                             // result supplies a value for this name; a type alone does not trigger
@@ -1454,7 +1457,8 @@ namespace GrasshopperAI.Generation
                             string description = oldParam.Description;
                             var access = oldParam.Access;
                             
-                            component.Params.UnregisterOutputParameter(oldParam);
+                            // Left wired so that each recipient can take the new output in its place.
+                            component.Params.UnregisterOutputParameter(oldParam, false);
                             
                             var strongParam = CreateTypedParameter(typeName) ?? CreateFallbackParameter();
                             strongParam.Name = paramName;
@@ -1466,6 +1470,7 @@ namespace GrasshopperAI.Generation
                                 strongParam.Access = ParseAccess(fixedResult.ParameterAccess[paramName]);
                             
                             component.Params.RegisterOutputParam(strongParam, index);
+                            foreach (var recipient in oldParam.Recipients.ToList()) recipient.ReplaceSource(oldParam, strongParam);
                         }
                     }
                     

@@ -224,14 +224,16 @@ namespace GrasshopperAI.Resources
             
             bool hasGenerator = false;
             bool hasScript = false;
+            bool hasDashboard = false;
             
             foreach (var name in resourceNames)
             {
                 if (name.Contains("ai-generator-icon")) hasGenerator = true;
                 if (name.Contains("ai-script-icon")) hasScript = true;
+                if (name.Contains("dashboard-icon")) hasDashboard = true;
             }
             
-            return hasGenerator && hasScript;
+            return hasGenerator && hasScript && hasDashboard;
         }
         
         /// <summary>

@@ -443,6 +443,10 @@ namespace GrasshopperAI.Services
             {
                 throw;
             }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 onEvent?.Invoke(new ChatStreamEvent
@@ -482,7 +486,7 @@ namespace GrasshopperAI.Services
                             var type = input["type"]?.ToString();
                             if (!string.IsNullOrEmpty(type)) result.ParameterTypes[name] = type;
                             // Tree/List/Item 傳遞：也要解析 access
-                            var access = input["access"]?.ToString()?.ToLower();
+                            var access = input["access"]?.ToString()?.ToLowerInvariant();
                             if (!string.IsNullOrEmpty(access))
                             {
                                 // Access is lowercased and limited to three values. For example,
@@ -518,7 +522,7 @@ namespace GrasshopperAI.Services
                             // an input overwrites that input's type, access and description.
                             if (!string.IsNullOrEmpty(type)) result.ParameterTypes[name] = type;
                             // Tree/List/Item 傳遞：也要解析 access
-                            var access = output["access"]?.ToString()?.ToLower();
+                            var access = output["access"]?.ToString()?.ToLowerInvariant();
                             if (!string.IsNullOrEmpty(access))
                             {
                                 result.ParameterAccess[name] = access == "tree" ? "tree" : 
@@ -568,7 +572,7 @@ namespace GrasshopperAI.Services
                             double x = arr[0].Value<double>();
                             double y = arr[1].Value<double>();
                             double z = arr.Count > 2 ? arr[2].Value<double>() : 0;
-                            return $"[{x},{y},{z}]";
+                            return FormattableString.Invariant($"[{x},{y},{z}]");
                         }
                         catch
                         {

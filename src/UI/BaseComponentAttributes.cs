@@ -106,8 +106,10 @@ namespace GrasshopperAI.UI
                     try
                     {
                         // Only each component's own bounds are repainted, not the whole canvas.
-                        // Ceiling rounds the float bounds outward to whole pixels.
-                        Instances.ActiveCanvas?.Invalidate(Rectangle.Ceiling(item.Bounds));
+                        // The canvas bounds are projected to control pixels first, and Ceiling
+                        // rounds them outward to whole pixels.
+                        var canvas = Instances.ActiveCanvas;
+                        canvas?.Invalidate(Rectangle.Ceiling(canvas.Viewport.ProjectRectangle(item.Bounds)));
                     }
                     catch
                     {
@@ -290,7 +292,7 @@ namespace GrasshopperAI.UI
             using (var font = new Font("Segoe UI", 8.5f, FontStyle.Bold))
             using (var brush = new SolidBrush(textColor))
             {
-                var format = new StringFormat
+                using var format = new StringFormat
                 {
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center,
@@ -339,7 +341,7 @@ namespace GrasshopperAI.UI
 
                 // LineLimit drops a final line that does not fit completely, and EllipsisWord
                 // shortens at a word boundary.
-                var format = new StringFormat
+                using var format = new StringFormat
                 {
                     Alignment = StringAlignment.Near,
                     LineAlignment = StringAlignment.Near,
@@ -372,7 +374,7 @@ namespace GrasshopperAI.UI
             using (var font = new Font("Segoe UI", 9.0f, FontStyle.Bold))
             using (var brush = new SolidBrush(UIConstants.ButtonTextColor))
             {
-                var format = new StringFormat
+                using var format = new StringFormat
                 {
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center
@@ -515,8 +517,11 @@ namespace GrasshopperAI.UI
                 ActiveTextBox.KeyDown -= OnTextBoxKeyDown;
                 ActiveTextBox.LostFocus -= OnTextBoxLostFocus;
                 ActiveTextBox.TextChanged -= OnTextBoxTextChanged;
+                var font = ActiveTextBox.Font;
                 canvas.Controls.Remove(ActiveTextBox);
                 ActiveTextBox.Dispose();
+                // The box's own font is not disposed with it.
+                font.Dispose();
                 ActiveTextBox = null;
             }
         }

@@ -56,7 +56,7 @@ namespace GrasshopperAI.Utilities
             {
                 // LineLimit stops a partly visible last line, and EllipsisWord cuts overflowing
                 // text at a word boundary.
-                StringFormat format = new StringFormat
+                using StringFormat format = new StringFormat
                 {
                     Alignment = StringAlignment.Near,
                     LineAlignment = StringAlignment.Near,
@@ -96,7 +96,7 @@ namespace GrasshopperAI.Utilities
             using (Font font = new Font("Arial", 9f, FontStyle.Bold))
             using (SolidBrush textBrush = new SolidBrush(Color.White))
             {
-                StringFormat format = new StringFormat
+                using StringFormat format = new StringFormat
                 {
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center

@@ -24,6 +24,7 @@ namespace Grasshopper.GUI.Canvas
         public PointF MidPoint => UnprojectPoint(new PointF(_control.Width / 2f, _control.Height / 2f));
         public PointF ProjectPoint(PointF point) => new PointF(point.X + Offset.X, point.Y + Offset.Y);
         public PointF UnprojectPoint(PointF point) => new PointF(point.X - Offset.X, point.Y - Offset.Y);
+        public RectangleF ProjectRectangle(RectangleF rectangle) => new RectangleF(ProjectPoint(rectangle.Location), rectangle.Size);
     }
 
     public delegate void CanvasPaintEventHandler(GH_Canvas sender);

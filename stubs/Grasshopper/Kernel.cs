@@ -90,6 +90,10 @@ namespace Grasshopper.Kernel
         bool Optional { get; set; }
         string TypeName { get; }
         int SourceCount { get; }
+        IList<IGH_Param> Sources { get; }
+        IList<IGH_Param> Recipients { get; }
+        void AddSource(IGH_Param source);
+        void ReplaceSource(IGH_Param oldSource, IGH_Param newSource);
         int VolatileDataCount { get; }
         IList<IGH_Goo> VolatileData { get; }
         GH_StateTagList StateTags { get; }
@@ -221,8 +225,17 @@ namespace Grasshopper.Kernel
 
         public bool RegisterInputParam(IGH_Param param, int index = -1) => Register(Input, param, index);
         public bool RegisterOutputParam(IGH_Param param, int index = -1) => Register(Output, param, index);
-        public bool UnregisterInputParameter(IGH_Param param) => Input.Remove(param);
-        public bool UnregisterOutputParameter(IGH_Param param) => Output.Remove(param);
+        public bool UnregisterInputParameter(IGH_Param param, bool isolate = true) { if (isolate) Isolate(param); return Input.Remove(param); }
+        public bool UnregisterOutputParameter(IGH_Param param, bool isolate = true) { if (isolate) Isolate(param); return Output.Remove(param); }
+
+        /// <summary>Drops every wire into and out of the parameter.</summary>
+        private static void Isolate(IGH_Param param)
+        {
+            foreach (var source in param.Sources) source.Recipients.Remove(param);
+            foreach (var recipient in param.Recipients) recipient.Sources.Remove(param);
+            param.Sources.Clear();
+            param.Recipients.Clear();
+        }
 
         private static bool Register(List<IGH_Param> list, IGH_Param param, int index)
         {
@@ -261,7 +274,7 @@ namespace Grasshopper.Kernel
             foreach (var p in Params.Output) p.ClearData();
         }
 
-        /// <summary>Inputs take their persistent data (there are no wires); outputs keep what the solve sets.</summary>
+        /// <summary>Inputs take their persistent data (wires only connect, they carry no data); outputs keep what the solve sets.</summary>
         internal void Solve()
         {
             ClearData();
@@ -353,7 +366,24 @@ namespace Grasshopper.Kernel
         public GH_ParamAccess Access { get; set; } = GH_ParamAccess.item;
         public bool Optional { get; set; }
         public string TypeName { get; }
-        public int SourceCount => 0;
+        public int SourceCount => Sources.Count;
+        public IList<IGH_Param> Sources { get; } = new List<IGH_Param>();
+        public IList<IGH_Param> Recipients { get; } = new List<IGH_Param>();
+
+        public void AddSource(IGH_Param source)
+        {
+            Sources.Add(source);
+            source.Recipients.Add(this);
+        }
+
+        public void ReplaceSource(IGH_Param oldSource, IGH_Param newSource)
+        {
+            int index = Sources.IndexOf(oldSource);
+            if (index < 0) return;
+            Sources[index] = newSource;
+            oldSource.Recipients.Remove(this);
+            newSource.Recipients.Add(this);
+        }
         public IList<IGH_Goo> VolatileData { get; } = new List<IGH_Goo>();
         public int VolatileDataCount => VolatileData.Count;
         public GH_StateTagList StateTags { get; } = new GH_StateTagList();

@@ -106,6 +106,22 @@ public class Mover
                 Assert.True(done.Wait(10000));
             }
             Assert.DoesNotContain(chat.ChatHistory, m => m.Content.EndsWith("with a RunScript method."));
+
+            // a message sent right after a cancel keeps the chat busy until its own reply, and the
+            // cancelled request's end calls back no one
+            _service.Server.StreamDelayMs = 100;
+            var busy = new System.Collections.Generic.List<bool>();
+            using (var cancelled = new ManualResetEventSlim())
+            using (var done = new ManualResetEventSlim())
+            {
+                chat.ProcessChat("Tell me a long story about stairs", s => { }, () => cancelled.Set());
+                chat.CancelChat();
+                chat.ProcessChat("Tell me about bridges instead", s => { lock (busy) busy.Add(chat.IsProcessing); }, () => done.Set());
+                Assert.True(done.Wait(20000));
+                Assert.False(cancelled.IsSet);
+            }
+            lock (busy) Assert.All(busy, Assert.True);
+            Assert.StartsWith("You asked: \"Tell me about bridges instead\"", chat.ChatHistory.Last().Content);
         }
 
         [Fact]

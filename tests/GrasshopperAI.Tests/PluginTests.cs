@@ -79,16 +79,24 @@ public class Adder
             Assert.Equal(2.5, ((Param_Number)chat.Params.Input[0]).PersistentData.Single().Value);
             Assert.Equal(7, ((Param_Integer)chat.Params.Input[1]).PersistentData.Single().Value);
 
-            // a type change replaces the parameter in place; a default that could not be read
-            // falls back to one inferred from the parameter's type and name
+            // a type change replaces the parameter in place, keeping its wires; a default that
+            // could not be read falls back to one inferred from the parameter's type and name
+            var upstream = new Param_Number();
+            var downstream = new Param_Number();
+            chat.Params.Input[0].AddSource(upstream);
+            downstream.AddSource(chat.Params.Output[0]);
             var changed = Generated();
             changed.ParameterTypes["a"] = "Point3d";
+            changed.ParameterTypes["sum"] = "int";
             changed.ParameterDefaultValues.Remove("a");
             changed.InputParameters.Add("radius");
             changed.ParameterTypes["radius"] = "double";
             changed.ParameterDefaultValues["radius"] = null;
             ComponentGenerator.SyncComponentParameters(chat, changed);
             Assert.IsType<Param_Point>(chat.Params.Input[0]);
+            Assert.Same(upstream, chat.Params.Input[0].Sources.Single());
+            Assert.Same(chat.Params.Output.Single(), downstream.Sources.Single());
+            Assert.IsType<Param_Integer>(downstream.Sources.Single());
             Assert.Equal(5.0, ((Param_Number)chat.Params.Input[2]).PersistentData.Single().Value);
         }
 
