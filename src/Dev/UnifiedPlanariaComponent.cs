@@ -667,8 +667,8 @@ namespace GrasshopperAI.Dev
                                     {
                                         // Falls back to the current parameter nicknames when the
                                         // generation result does not list them.
-                                        var inputParams2 = genResult.InputParameters ?? Params.Input.Select(p => p.NickName ?? p.Name).ToList();
-                                        var outputParams2 = genResult.OutputParameters ?? Params.Output.Select(p => p.NickName ?? p.Name).ToList();
+                                        var registeredInputs = genResult.InputParameters ?? Params.Input.Select(p => p.NickName ?? p.Name).ToList();
+                                        var registeredOutputs = genResult.OutputParameters ?? Params.Output.Select(p => p.NickName ?? p.Name).ToList();
 
                                         var apiSvc = new PlanariaApiService();
                                         // Not awaited: registration runs in the background, and a
@@ -679,8 +679,8 @@ namespace GrasshopperAI.Dev
                                             genResult.Code,
                                             genResult.Label,
                                             currentUserMessage,
-                                            inputParams2,
-                                            outputParams2,
+                                            registeredInputs,
+                                            registeredOutputs,
                                             genResult.ParentComponentId);
                                     }
                                 }

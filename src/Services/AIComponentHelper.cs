@@ -217,7 +217,7 @@ namespace GrasshopperAI.Services
             AIRequestOptions options = null)
         {
             var resultMessages = new System.Text.StringBuilder();
-            var startTime = System.Diagnostics.Stopwatch.StartNew();
+            var totalStopwatch = System.Diagnostics.Stopwatch.StartNew();
             
             updateStatusCallback?.Invoke("🐛 Checking...");
 
@@ -256,7 +256,7 @@ namespace GrasshopperAI.Services
             {
                 updateStatusCallback?.Invoke($"🐛 Fix {attempt}/{maxAttempts}");
                 
-                var attemptStartTime = System.Diagnostics.Stopwatch.StartNew();
+                var attemptStopwatch = System.Diagnostics.Stopwatch.StartNew();
                 
                 resultMessages.AppendLine($"--- Fix Attempt {attempt} ---");
                 resultMessages.AppendLine();
@@ -283,7 +283,7 @@ namespace GrasshopperAI.Services
                     
                     string fixedCode = fixResult.Code;
 
-                    attemptStartTime.Stop();
+                    attemptStopwatch.Stop();
                     
                     resultMessages.AppendLine("AI fixed code:");
                     resultMessages.AppendLine("```csharp");
@@ -316,8 +316,8 @@ namespace GrasshopperAI.Services
                     if (!errorCheck.HasErrors)
                     {
                         // Fix successful!
-                        startTime.Stop();
-                        resultMessages.AppendLine($"✓ Fix successful! All errors resolved ({attemptStartTime.ElapsedMilliseconds}ms)");
+                        totalStopwatch.Stop();
+                        resultMessages.AppendLine($"✓ Fix successful! All errors resolved ({attemptStopwatch.ElapsedMilliseconds}ms)");
                         resultMessages.AppendLine();
                         updateStatusCallback?.Invoke($"✓ Fixed ({attempt})");
                         onAttemptComplete?.Invoke(attempt, null, true, fixedCode);
@@ -342,7 +342,7 @@ namespace GrasshopperAI.Services
                 }
                 catch (PlanariaApiService.AuthenticationRequiredException)
                 {
-                    attemptStartTime.Stop();
+                    attemptStopwatch.Stop();
                     resultMessages.AppendLine($"✗ Please login first");
                     resultMessages.AppendLine();
                     updateStatusCallback?.Invoke("✗ Not logged in");
@@ -351,7 +351,7 @@ namespace GrasshopperAI.Services
                 }
                 catch (PlanariaApiException apiEx)
                 {
-                    attemptStartTime.Stop();
+                    attemptStopwatch.Stop();
                     resultMessages.AppendLine($"✗ API error: {apiEx.UserMessage}");
                     resultMessages.AppendLine();
                     updateStatusCallback?.Invoke(apiEx.GetShortSummary());
@@ -360,7 +360,7 @@ namespace GrasshopperAI.Services
                 }
                 catch (Exception ex)
                 {
-                    attemptStartTime.Stop();
+                    attemptStopwatch.Stop();
                     resultMessages.AppendLine($"✗ Fix error: {ex.Message}");
                     resultMessages.AppendLine();
                     onAttemptComplete?.Invoke(attempt, $"Exception: {ex.Message}", false, null);
@@ -370,11 +370,11 @@ namespace GrasshopperAI.Services
                 attempt++;
             }
 
-            startTime.Stop();
+            totalStopwatch.Stop();
             // A break leaves attempt at the try that ran last; a finished loop leaves it one past.
             int attemptsRun = Math.Max(0, Math.Min(attempt, maxAttempts));
             resultMessages.AppendLine($"=== Fix Result ===");
-            resultMessages.AppendLine($"✗ Still has errors after {attemptsRun} auto-fix attempts ({startTime.ElapsedMilliseconds}ms)");
+            resultMessages.AppendLine($"✗ Still has errors after {attemptsRun} auto-fix attempts ({totalStopwatch.ElapsedMilliseconds}ms)");
             resultMessages.AppendLine();
             resultMessages.AppendLine("Final errors:");
             resultMessages.AppendLine(errorCheck.ErrorMessage);

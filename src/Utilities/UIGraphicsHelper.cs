@@ -7,20 +7,19 @@ namespace GrasshopperAI.Utilities
     public static class UIGraphicsHelper
     {
         /// <summary>
-        /// The name "diameter" actually holds the corner radius, clamped to half the smaller side.
-        /// Each arc box is twice that size. For example, 100x20 bounds with radius 5 use 10x10 arc
-        /// boxes; with radius 50 the value clamps to 10, giving a pill shape. A zero radius gives
-        /// zero-sized arcs.
+        /// The corner radius is clamped to half the smaller side, and each arc box is twice that
+        /// size. For example, 100x20 bounds with radius 5 use 10x10 arc boxes; with radius 50 the
+        /// value clamps to 10, giving a pill shape. A zero radius gives zero-sized arcs.
         /// </summary>
         public static GraphicsPath CreateRoundedRectanglePath(RectangleF bounds, float radius)
         {
             GraphicsPath path = new GraphicsPath();
-            float diameter = Math.Min(radius, Math.Min(bounds.Width / 2f, bounds.Height / 2f));
+            float clampedRadius = Math.Min(radius, Math.Min(bounds.Width / 2f, bounds.Height / 2f));
             
-            path.AddArc(bounds.X, bounds.Y, diameter * 2f, diameter * 2f, 180f, 90f);
-            path.AddArc(bounds.Right - diameter * 2f, bounds.Y, diameter * 2f, diameter * 2f, 270f, 90f);
-            path.AddArc(bounds.Right - diameter * 2f, bounds.Bottom - diameter * 2f, diameter * 2f, diameter * 2f, 0f, 90f);
-            path.AddArc(bounds.X, bounds.Bottom - diameter * 2f, diameter * 2f, diameter * 2f, 90f, 90f);
+            path.AddArc(bounds.X, bounds.Y, clampedRadius * 2f, clampedRadius * 2f, 180f, 90f);
+            path.AddArc(bounds.Right - clampedRadius * 2f, bounds.Y, clampedRadius * 2f, clampedRadius * 2f, 270f, 90f);
+            path.AddArc(bounds.Right - clampedRadius * 2f, bounds.Bottom - clampedRadius * 2f, clampedRadius * 2f, clampedRadius * 2f, 0f, 90f);
+            path.AddArc(bounds.X, bounds.Bottom - clampedRadius * 2f, clampedRadius * 2f, clampedRadius * 2f, 90f, 90f);
             path.CloseFigure();
             
             return path;
