@@ -247,8 +247,7 @@ namespace GrasshopperAI
 
             // Place at center of current viewport
             Guid componentId = new GrasshopperAI.Dev.UnifiedPlanariaComponent().ComponentGuid;
-            PointF viewCenter = canvas.Viewport.MidPoint;
-            PointF spawnPoint = new PointF((float)viewCenter.X, (float)viewCenter.Y);
+            PointF spawnPoint = canvas.Viewport.MidPoint;
             
             canvas.InstantiateNewObject(componentId, spawnPoint, false);
         }
@@ -262,8 +261,7 @@ namespace GrasshopperAI
             }
 
             Guid componentId = new GrasshopperAI.Components.DashboardComponent().ComponentGuid;
-            PointF viewCenter = canvas.Viewport.MidPoint;
-            PointF spawnPoint = new PointF((float)viewCenter.X, (float)viewCenter.Y);
+            PointF spawnPoint = canvas.Viewport.MidPoint;
             
             canvas.InstantiateNewObject(componentId, spawnPoint, false);
         }

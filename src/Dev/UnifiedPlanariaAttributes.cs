@@ -809,7 +809,6 @@ namespace GrasshopperAI.Dev
             using (var roleLabelFont = new Font("Segoe UI", RoleLabelFontSize, FontStyle.Bold))
             using (var selectionBrush = new SolidBrush(Color.FromArgb(100, 0, 120, 215)))
             {
-                int msgIndex = 0;
                 foreach (var msg in history)
                 {
                     bool isUser = msg.Role == ChatRole.User;
@@ -844,18 +843,16 @@ namespace GrasshopperAI.Dev
                         float totalHeight = roleLabelHeight + bubbleHeight;
                         
                         // Messages far enough above the viewport are skipped but still advance
-                        // currentY and msgIndex; they get no entry in _messageBounds.
+                        // currentY; they get no entry in _messageBounds.
                         if (currentY + totalHeight < _chatHistoryBounds.Top - ChatToggleHeight)
                         {
                             currentY += totalHeight + BubblePadding;
-                            msgIndex++;
                             continue;
                         }
                         // Once a message starts below the viewport, nothing later can be visible,
                         // so drawing stops.
                         if (currentY > _chatHistoryBounds.Bottom + ChatToggleHeight)
                         {
-                            msgIndex++;
                             break;
                         }
                         
@@ -917,7 +914,6 @@ namespace GrasshopperAI.Dev
                         _messageBounds.Add((bubbleBounds, msg.Content));
                         
                         currentY += bubbleHeight + BubblePadding;
-                        msgIndex++;
                     }
                     else
                     {
@@ -929,12 +925,10 @@ namespace GrasshopperAI.Dev
                         if (currentY + totalHeight < _chatHistoryBounds.Top - ChatToggleHeight)
                         {
                             currentY += totalHeight + BubblePadding;
-                            msgIndex++;
                             continue;
                         }
                         if (currentY > _chatHistoryBounds.Bottom + ChatToggleHeight)
                         {
-                            msgIndex++;
                             break;
                         }
                         
@@ -972,7 +966,6 @@ namespace GrasshopperAI.Dev
                         }
                         
                         currentY += textHeight + BubblePadding;
-                        msgIndex++;
                     }
                 }
                 

@@ -320,10 +320,6 @@ namespace GrasshopperAI.Dev
                 Messages = runtimeMessages
             } : null;
 
-            // Store reference to the component being processed
-            var componentRef = this;
-            var currentUserMessage = userMessage;
-
             // Run API call in background without blocking GrassHopper UI thread
             Task.Run(async () =>
             {
@@ -335,8 +331,6 @@ namespace GrasshopperAI.Dev
                         Rhino.RhinoApp.InvokeOnUiThread(new Action(finishProcessing));
                         return;
                     }
-
-                    var authService = Auth.AuthService.Instance;
 
                     // Update status
                     Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
@@ -475,7 +469,7 @@ namespace GrasshopperAI.Dev
                                     Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
                                     {
                                         var errorMsg = evt.Error ?? "Unknown error";
-                                        var formattedError = AIComponentHelper.HandleApiError(componentRef, errorMsg);
+                                        var formattedError = AIComponentHelper.HandleApiError(this, errorMsg);
                                         // HandleApiError marks ordinary failures with a leading
                                         // "✗"; anything else is treated as a usage limit message
                                         // and shown without the "Error: " prefix.
@@ -538,7 +532,7 @@ namespace GrasshopperAI.Dev
                                     // Parameters are synced and laid out before the code is set,
                                     // because SetSourceCode copies the current parameter list into
                                     // the internal script component.
-                                    GrasshopperAI.Generation.ComponentGenerator.SyncComponentParameters(componentRef, genResult);
+                                    GrasshopperAI.Generation.ComponentGenerator.SyncComponentParameters(this, genResult);
 
                                     Params.OnParametersChanged();
                                     if (Attributes != null)
@@ -551,11 +545,11 @@ namespace GrasshopperAI.Dev
                                     SetLabel(genResult.Label ?? "Script");
 
                                     // Check for compilation errors
-                                    var compileCheck = ComponentGenerator.CheckCompilationErrors(componentRef);
+                                    var compileCheck = ComponentGenerator.CheckCompilationErrors(this);
                                     if (compileCheck.HasErrors)
                                     {
                                         string originalCode = genResult.Code;
-                                        string componentDescription = currentUserMessage;
+                                        string componentDescription = userMessage;
 
                                         // While this flag is set, SolveInstance returns early, so
                                         // the broken code is not run during each fix attempt; it
@@ -588,7 +582,7 @@ namespace GrasshopperAI.Dev
                                             {
                                                 var fixOptions = AIRequestOptions.FromAttributes(Attributes as UnifiedPlanariaAttributes);
                                                 await AIComponentHelper.IterativeErrorFixAsync(
-                                                    componentRef,
+                                                    this,
                                                     originalCode,
                                                     componentDescription,
                                                     fixInputParams,
@@ -612,7 +606,7 @@ namespace GrasshopperAI.Dev
                                                 Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
                                                 {
                                                     _isFixing = false;
-                                                    var finalCheck = ComponentGenerator.CheckCompilationErrors(componentRef);
+                                                    var finalCheck = ComponentGenerator.CheckCompilationErrors(this);
                                                     if (finalCheck.HasErrors)
                                                     {
                                                         _chatHistory.Add(new ChatMessage(ChatRole.Assistant, "Auto-fix failed. Please try providing more details or adjusting your request.\n\nError: " + finalCheck.ErrorMessage));
@@ -678,7 +672,7 @@ namespace GrasshopperAI.Dev
                                             genResult.ComponentId,
                                             genResult.Code,
                                             genResult.Label,
-                                            currentUserMessage,
+                                            userMessage,
                                             registeredInputs,
                                             registeredOutputs,
                                             genResult.ParentComponentId);
@@ -710,7 +704,7 @@ namespace GrasshopperAI.Dev
                 {
                     Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
                     {
-                        string formattedError = AIComponentHelper.HandleApiError(componentRef, ex.Message);
+                        string formattedError = AIComponentHelper.HandleApiError(this, ex.Message);
                         bool isLimitError = !formattedError.StartsWith("✗");
 
                         _chatHistory.Add(new ChatMessage(ChatRole.Assistant, isLimitError ? formattedError : "Error: " + formattedError));
@@ -1113,9 +1107,7 @@ namespace GrasshopperAI.Dev
                 writer.SetString($"Chat_{i}_Content", msg.Content ?? "");
             }
 
-            bool baseResult = base.Write(writer);
-
-            return baseResult;
+            return base.Write(writer);
         }
 
         public override bool Read(GH_IO.Serialization.GH_IReader reader)

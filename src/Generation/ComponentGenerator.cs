@@ -234,8 +234,6 @@ namespace GrasshopperAI.Generation
                             var path = new GH_Path(0);
                             // The value goes at path {0}, index 0.
                             addVolatileMethod.Invoke(param, new object[] { path, 0, value });
-                            // success is not read after this point.
-                            success = true;
                         }
                     }
                 }
@@ -702,7 +700,7 @@ namespace GrasshopperAI.Generation
                 
                 if (iconProp != null && iconProp.CanWrite)
                 {
-                    iconProp.SetValue(component, (System.Drawing.Bitmap)iconBitmap);
+                    iconProp.SetValue(component, iconBitmap);
                 }
                 else
                 {
@@ -710,7 +708,7 @@ namespace GrasshopperAI.Generation
                         BindingFlags.NonPublic | BindingFlags.Instance);
                     if (iconField != null)
                     {
-                        iconField.SetValue(component, (System.Drawing.Bitmap)iconBitmap);
+                        iconField.SetValue(component, iconBitmap);
                     }
                 }
             }
@@ -828,10 +826,9 @@ namespace GrasshopperAI.Generation
 
                 // An empty assembly name is replaced with a fixed placeholder name.
                 string safeAssemblyName = string.IsNullOrEmpty(assemblyName) ? "TempAssembly" : assemblyName;
-                string selectedCode = unsafeText;
                 // With no code to compile there is nothing to judge, so the caller falls back
                 // instead of reporting success.
-                if (string.IsNullOrEmpty(selectedCode))
+                if (string.IsNullOrEmpty(unsafeText))
                 {
                     return null;
                 }
@@ -840,7 +837,7 @@ namespace GrasshopperAI.Generation
                     .GetMethod("CompileSource", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (compileSourceMethod == null) return null;
                 
-                var scriptingObj = compileSourceMethod.Invoke(internalComp, new object[] { safeAssemblyName, selectedCode });
+                var scriptingObj = compileSourceMethod.Invoke(internalComp, new object[] { safeAssemblyName, unsafeText });
                 if (scriptingObj == null) return null;
                 
                 var diagMethods = scriptingObj.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)

@@ -749,9 +749,7 @@ namespace GrasshopperAI.Services
                 var response = JObject.Parse(responseJson);
                 
                 // A missing or non-true "success" counts as failure, even with a 2xx status.
-                var success = response["success"]?.Value<bool>() == true;
-                
-                return success;
+                return response["success"]?.Value<bool>() == true;
             }
             catch (Exception)
             {
