@@ -121,10 +121,10 @@ namespace GrasshopperAI.Dev
         public UnifiedPlanariaAttributes(UnifiedPlanariaComponent owner) : base(owner)
         {
             _thinkingTimer = new System.Windows.Forms.Timer();
-            _thinkingTimer.Interval = 400; // 動畫速度
+            _thinkingTimer.Interval = UIConstants.AnimationInterval; // 動畫速度
             _thinkingTimer.Tick += (s, e) => 
             {
-                _thinkingDots = (_thinkingDots + 1) % 4;
+                _thinkingDots = (_thinkingDots + 1) % UIConstants.AnimationFrameCount;
                 var canvas = Instances.ActiveCanvas;
                 canvas?.Refresh();
             };

@@ -768,8 +768,7 @@ namespace GrasshopperAI.Dev
             {
                 // Fixed component id of the built-in script component that hosts the generated
                 // code; EmitObject returns null if it is not installed.
-                var scriptComponentGuid = new Guid("a9a8ebd2-fff5-4c44-a8f5-739736d129ba");
-                _internalScriptComponent = Instances.ComponentServer.EmitObject(scriptComponentGuid);
+                _internalScriptComponent = Instances.ComponentServer.EmitObject(ComponentGenerator.CSharpScriptGuid);
             }
             catch (Exception)
             {
@@ -824,8 +823,7 @@ namespace GrasshopperAI.Dev
 
             try
             {
-                var scriptComponentGuid = new Guid("a9a8ebd2-fff5-4c44-a8f5-739736d129ba");
-                var newComponent = Instances.ComponentServer.EmitObject(scriptComponentGuid);
+                var newComponent = Instances.ComponentServer.EmitObject(ComponentGenerator.CSharpScriptGuid);
 
                 if (newComponent != null)
                 {

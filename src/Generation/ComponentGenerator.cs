@@ -42,7 +42,7 @@ namespace GrasshopperAI.Generation
             }
         }
         
-        private static readonly Guid CSharpScriptGuid = new Guid("a9a8ebd2-fff5-4c44-a8f5-739736d129ba");
+        internal static readonly Guid CSharpScriptGuid = new Guid("a9a8ebd2-fff5-4c44-a8f5-739736d129ba");
         
         /// <summary>
         /// Looks the type up by Name first and falls back to NickName only when Name is empty or

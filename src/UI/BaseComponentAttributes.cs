@@ -58,7 +58,7 @@ namespace GrasshopperAI.UI
                 if (AnimationTimer == null)
                 {
                     AnimationTimer = new System.Windows.Forms.Timer();
-                    AnimationTimer.Interval = 400; // Update every 400ms for slower, smoother animation
+                    AnimationTimer.Interval = UIConstants.AnimationInterval; // Update every 400ms for slower, smoother animation
                     AnimationTimer.Tick += OnAnimationTick;
                     AnimationTimer.Start();
                 }
@@ -91,7 +91,7 @@ namespace GrasshopperAI.UI
         private static void OnAnimationTick(object sender, EventArgs e)
         {
             // Advance animation frame
-            AnimationFrame = (AnimationFrame + 1) % 4;
+            AnimationFrame = (AnimationFrame + 1) % UIConstants.AnimationFrameCount;
             
             // Invalidate canvas for all animating components
             lock (AnimationLock)
@@ -192,7 +192,7 @@ namespace GrasshopperAI.UI
 
             GetStateColors(out Color borderColor, out Color bgColor);
 
-            using (var roundedPath = UIGraphicsHelper.CreateRoundedRectanglePath(bounds, 8f))
+            using (var roundedPath = UIGraphicsHelper.CreateRoundedRectanglePath(bounds, UIConstants.OuterFrameCornerRadius))
             {
                 // 1. Fill background
                 using (var backgroundBrush = new SolidBrush(bgColor))
@@ -218,7 +218,7 @@ namespace GrasshopperAI.UI
         protected void RenderRoundedBox(Graphics graphics, RectangleF bounds, float cornerRadius = -1f)
         {
             // Any negative radius, including the default -1, means the standard 5-unit corner.
-            if (cornerRadius < 0) cornerRadius = 5f;
+            if (cornerRadius < 0) cornerRadius = UIConstants.CornerRadius;
 
             var originalMode = graphics.SmoothingMode;
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -255,7 +255,7 @@ namespace GrasshopperAI.UI
             var originalMode = graphics.SmoothingMode;
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-            using (var roundedPath = UIGraphicsHelper.CreateRoundedRectanglePath(bounds, 5f))
+            using (var roundedPath = UIGraphicsHelper.CreateRoundedRectanglePath(bounds, UIConstants.CornerRadius))
             {
                 // Background
                 using (var bgBrush = new SolidBrush(Color.FromArgb(248, 248, 248)))
@@ -289,7 +289,7 @@ namespace GrasshopperAI.UI
                 textColor = UIConstants.TextColorPrimary;
             }
 
-            using (var font = new Font("Segoe UI", 8.5f, FontStyle.Bold))
+            using (var font = new Font(UIConstants.FontFamily, UIConstants.FontSizeStatusBar, FontStyle.Bold))
             using (var brush = new SolidBrush(textColor))
             {
                 using var format = new StringFormat
@@ -310,7 +310,7 @@ namespace GrasshopperAI.UI
             var originalMode = graphics.SmoothingMode;
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-            using (var roundedPath = UIGraphicsHelper.CreateRoundedRectanglePath(bounds, 5f))
+            using (var roundedPath = UIGraphicsHelper.CreateRoundedRectanglePath(bounds, UIConstants.CornerRadius))
             {
                 // White background
                 using (var bgBrush = new SolidBrush(Color.White))
@@ -329,7 +329,7 @@ namespace GrasshopperAI.UI
 
             // Text
             Color textColor = isPlaceholder ? UIConstants.TextColorPlaceholder : Color.FromArgb(30, 30, 30);
-            using (var font = new Font("Segoe UI", 8.5f))
+            using (var font = new Font(UIConstants.FontFamily, UIConstants.FontSizePrompt))
             using (var brush = new SolidBrush(textColor))
             {
                 // Add internal padding for text
@@ -362,7 +362,7 @@ namespace GrasshopperAI.UI
 
             Color buttonBg = isLoading ? UIConstants.ButtonBackgroundLoading : UIConstants.ButtonBackground;
 
-            using (var roundedPath = UIGraphicsHelper.CreateRoundedRectanglePath(bounds, 5f))
+            using (var roundedPath = UIGraphicsHelper.CreateRoundedRectanglePath(bounds, UIConstants.CornerRadius))
             using (var bgBrush = new SolidBrush(buttonBg))
             {
                 graphics.FillPath(bgBrush, roundedPath);
@@ -371,7 +371,7 @@ namespace GrasshopperAI.UI
             graphics.SmoothingMode = originalMode;
 
             // Button text
-            using (var font = new Font("Segoe UI", 9.0f, FontStyle.Bold))
+            using (var font = new Font(UIConstants.FontFamily, UIConstants.FontSizeButton, FontStyle.Bold))
             using (var brush = new SolidBrush(UIConstants.ButtonTextColor))
             {
                 using var format = new StringFormat
@@ -400,7 +400,7 @@ namespace GrasshopperAI.UI
             var originalMode = graphics.SmoothingMode;
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-            using (var path = UIGraphicsHelper.CreateRoundedRectanglePath(bounds, 8f))
+            using (var path = UIGraphicsHelper.CreateRoundedRectanglePath(bounds, UIConstants.OuterFrameCornerRadius))
             {
                 // If the component is both locked and hidden, the locked overlay colour is used.
                 using (var overlayBrush = new SolidBrush(isLocked ? UIConstants.OverlayColorLocked : UIConstants.OverlayColorHidden))
@@ -458,7 +458,7 @@ namespace GrasshopperAI.UI
                 screenBottomRight.Y - screenLocation.Y);
             
             // Calculate font size based on zoom level
-            float baseFontSize = 8.5f;
+            float baseFontSize = UIConstants.FontSizePrompt;
             float zoom = canvas.Viewport.Zoom;
             // The font scales with zoom but is clamped to 6 to 14. For example, zoom 2 gives 17,
             // which is clamped to 14, and zoom 0.5 gives 4.25, which is raised to 6.
@@ -472,7 +472,7 @@ namespace GrasshopperAI.UI
             {
                 Multiline = true,
                 Text = currentText ?? "",
-                Font = new Font("Segoe UI", fontSize),
+                Font = new Font(UIConstants.FontFamily, fontSize),
                 BorderStyle = BorderStyle.None,
                 BackColor = Color.White,
                 ForeColor = Color.FromArgb(30, 30, 30),
@@ -481,7 +481,7 @@ namespace GrasshopperAI.UI
                 WordWrap = true,
                 AcceptsReturn = true,
                 AcceptsTab = false,
-                MaxLength = 1000
+                MaxLength = UIConstants.MaxPromptLength
             };
 
             // Store callbacks
@@ -629,7 +629,7 @@ namespace GrasshopperAI.UI
 
             try
             {
-                using (var font = new Font("Segoe UI", 8.5f))
+                using (var font = new Font(UIConstants.FontFamily, UIConstants.FontSizePrompt))
                 {
                     // Width minus padding (16)
                     int wrapWidth = (int)(width - 16);
