@@ -167,12 +167,12 @@ namespace GrasshopperAI.UI
                 // Locked state: Gray border, darker gray background
                 borderColor = UIConstants.BorderColorLocked;
                 // The locked colours win over selection, so a locked component does not show the
-                // blue selection border.
+                // green selection border.
                 bgColor = UIConstants.BackgroundColorLocked;
             }
             else if (Selected)
             {
-                // Selected state: Blue border
+                // Selected state: Green border
                 borderColor = UIConstants.BorderColorSelected;
                 // Background stays light gray/white
             }
