@@ -387,14 +387,26 @@ namespace GrasshopperAI.Dev
         }
         
         /// <summary>
-        /// A user message's image as RenderChatHistory draws it: the longer side scaled to 80 px,
-        /// then a 6 px gap when text follows.
+        /// The height a user message's image takes in its bubble, with the 6 px gap when text
+        /// follows; zero without an image.
         /// </summary>
         private static float ImageAreaHeight(ChatMessage msg, float textHeight)
         {
-            if (!msg.HasImage || msg.ImageThumbnail == null) return 0;
-            float scale = Math.Min(80f / msg.ImageThumbnail.Width, 80f / msg.ImageThumbnail.Height);
-            return msg.ImageThumbnail.Height * scale + (textHeight > 0 ? 6 : 0);
+            float imageHeight = ScaledImageSize(msg).Height;
+            return imageHeight > 0 ? imageHeight + (textHeight > 0 ? 6 : 0) : 0;
+        }
+        
+        /// <summary>
+        /// A user message's image as drawn in its bubble; empty without an image.
+        /// </summary>
+        private static SizeF ScaledImageSize(ChatMessage msg)
+        {
+            if (!msg.HasImage || msg.ImageThumbnail == null) return SizeF.Empty;
+            const float maxImageSize = 80f;
+            // Uniform scale so the longer side becomes 80 px. For example, a 160×120 thumbnail
+            // becomes 80×60. Small images are scaled up.
+            float scale = Math.Min(maxImageSize / msg.ImageThumbnail.Width, maxImageSize / msg.ImageThumbnail.Height);
+            return new SizeF(msg.ImageThumbnail.Width * scale, msg.ImageThumbnail.Height * scale);
         }
         
         private void RecalculateTotalChatHeight(Graphics graphics)
@@ -818,19 +830,11 @@ namespace GrasshopperAI.Dev
                     {
                         // === User bubble: right-aligned, dark background, max 75% width, with image support ===
                         float maxBubbleWidth = availableTextWidth * 0.75f;
-                        float imageAreaWidth = 0;
-                        float imageAreaHeight = 0;
                         
                         // Calculate image dimensions if present
-                        if (msg.HasImage && msg.ImageThumbnail != null)
-                        {
-                            const float maxImageSize = 80f;
-                            // Uniform scale so the longer side becomes 80 px. For example, a
-                            // 160×120 thumbnail becomes 80×60. Small images are scaled up.
-                            float scale = Math.Min(maxImageSize / msg.ImageThumbnail.Width, maxImageSize / msg.ImageThumbnail.Height);
-                            imageAreaWidth = msg.ImageThumbnail.Width * scale;
-                            imageAreaHeight = msg.ImageThumbnail.Height * scale;
-                        }
+                        var imageSize = ScaledImageSize(msg);
+                        float imageAreaWidth = imageSize.Width;
+                        float imageAreaHeight = imageSize.Height;
                         
                         var textSize = string.IsNullOrEmpty(msg.Content) ? new SizeF(0, 0) : graphics.MeasureString(msg.Content, font, (int)(maxBubbleWidth - 16));
                         
@@ -838,7 +842,7 @@ namespace GrasshopperAI.Dev
                         float actualBubbleWidth = Math.Min(Math.Max(textSize.Width, imageAreaWidth) + 16 + 4, maxBubbleWidth);
                         
                         // 氣泡高度 = 圖片高度 + gap (6px if both) + 文字高度 + 上下 paddings (8 top + 8 bottom)
-                        float bubbleHeight = textSize.Height + imageAreaHeight + (imageAreaHeight > 0 && textSize.Height > 0 ? 6 : 0) + 16;
+                        float bubbleHeight = textSize.Height + ImageAreaHeight(msg, textSize.Height) + 16;
                         
                         float totalHeight = roleLabelHeight + bubbleHeight;
                         
