@@ -188,7 +188,7 @@ namespace GrasshopperAI.Auth
         }
 
         /// <summary>
-        /// Opens a page in the default browser, as the rest of the plug-in does.
+        /// Opens a page in the default browser; a failure to start one is ignored.
         /// </summary>
         internal static void OpenInBrowser(string url)
         {

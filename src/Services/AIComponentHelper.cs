@@ -180,16 +180,7 @@ namespace GrasshopperAI.Services
                 if (result == DialogResult.Yes)
                 {
                     // Open upgrade page in browser
-                    string upgradeUrl = $"{AuthService.ApiBaseUrl}/dashboard/billing";
-                    try
-                    {
-                        Process.Start(new ProcessStartInfo
-                        {
-                            FileName = upgradeUrl,
-                            UseShellExecute = true
-                        });
-                    }
-                    catch { }
+                    AuthService.OpenInBrowser($"{AuthService.ApiBaseUrl}/dashboard/billing");
                 }
             }));
         }

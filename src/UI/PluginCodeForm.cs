@@ -165,16 +165,7 @@ namespace GrasshopperAI.UI
 
         private void OnHelpLinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            try
-            {
-                var dashboardUrl = AuthService.ApiBaseUrl + "/dashboard/settings";
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                {
-                    FileName = dashboardUrl,
-                    UseShellExecute = true
-                });
-            }
-            catch { }
+            AuthService.OpenInBrowser(AuthService.ApiBaseUrl + "/dashboard/settings");
         }
 
         private void OnSubmitClick(object sender, EventArgs e)
